@@ -1016,7 +1016,7 @@ namespace CommonMPCls
 
                                                     foreach (DataRow drr in dtfifo.Rows)
                                                     {
-                                                        dtsp.ImportRow(drr);
+                                                        dtFIFO.ImportRow(drr);
                                                     }
                                                 }
                                             }
@@ -1740,7 +1740,7 @@ namespace CommonMPCls
                                    where r["PROD_ID"].ToString().Trim() == PROD_ID
                                   && r["STORE_ID"].ToString().Trim() == STORE_ID
                                   && Convert.ToDecimal(r["QTY"]) > Convert.ToDecimal(r["USEDQTY"])
-                                  && Convert.ToDateTime(r["STOCK_POST_DT"]) < Convert.ToDateTime(STOCK_DT) || (r["STOCK_POST_DT"].ToString() == STOCK_DT && Convert.ToInt32(r["STOCK_POST_TM"]) < Convert.ToInt32(STOCK_DTTM))
+                                  && (Convert.ToDateTime(r["STOCK_POST_DT"]) < Convert.ToDateTime(STOCK_DT) || (r["STOCK_POST_DT"].ToString() == STOCK_DT && Convert.ToInt32(r["STOCK_POST_TM"]) < Convert.ToInt32(STOCK_DTTM)))
                                    select r;
                     // CopyToDataTable fails on an empty sequence, so it runs only when rows match.
                     if (dataRows.Any())

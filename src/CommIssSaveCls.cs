@@ -275,7 +275,7 @@ namespace CommonMPCls
                                           + " ON A.MR_PROD_UID=K1.MR_PROD_UID ";
                                 objTrn.ExecuteQry(StrQuery);
 
-                                StrQuery = " UPDATE A SET A.STATUS=dbo.PO_FN_GET_TRNITEM_STATUS_UPDATE_A(K1.MR_TRN_UID,'MR') "
+                                StrQuery = " UPDATE A SET A.STATUS=dbo.PO_FN_GET_TRN_STATUS_UPDATE_A(K1.MR_TRN_UID,'MR') "
                                           + "  FROM STR_MR  A INNER JOIN (SELECT DISTINCT MR_TRN_UID FROM  "
                                           + "  AASTRT0049 B WHERE B.STR_TRN_UID='" + fnSqlText(sOpenStrTrnUid) + "' "
                                           + "  AND CHANGE_SNO='" + fnSqlText(sChangeSno) + "') K1  ON A.MR_TRN_UID=K1.MR_TRN_UID ";
