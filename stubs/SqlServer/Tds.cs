@@ -14,7 +14,7 @@ namespace SqlServerStub
     {
         public byte T;            // TDS type byte
         public int Len;           // max length; 0xFFFF for a (MAX) type, whose values go as PLP
-        public byte Prec, Scale;  // DECIMALN/NUMERICN; Scale also for DATETIME2N
+        public byte Prec, Scale;  // DECIMALN/NUMERICN
         public bool Fixed;        // came as a fixed-length type: its values have no length prefix
     }
 
@@ -29,7 +29,7 @@ namespace SqlServerStub
         static readonly Dictionary<byte, (byte T, int Len)> FixedTypes = new Dictionary<byte, (byte, int)>
         {
             [0x30] = (0x26, 1), [0x34] = (0x26, 2), [0x38] = (0x26, 4), [0x7F] = (0x26, 8), [0x32] = (0x68, 1),
-            [0x3B] = (0x6D, 4), [0x3E] = (0x6D, 8), [0x3A] = (0x6F, 4), [0x3D] = (0x6F, 8),
+            [0x3B] = (0x6D, 4), [0x3E] = (0x6D, 8), [0x3D] = (0x6F, 8),
         };
 
         // Result column types by Column.Type; anything else goes as NVARCHAR(MAX) text.
@@ -245,44 +245,30 @@ namespace SqlServerStub
             }
         }
 
-        // Transaction manager requests: 5 begin, 7 commit, 8 rollback (each maybe beginning anew), 9 save.
+        // Transaction manager requests: 5 begin, 7 commit, 8 rollback (each maybe beginning anew).
         void Transaction()
         {
             int kind = U16();
-            if (kind == 5)
+            if (kind != 5 && kind != 7 && kind != 8) throw new Exception("unsupported transaction manager request " + kind);
+            if (kind != 5)
             {
-                U8();                                               // isolation level (not passed on)
-                session.Begin();
-                Began();
-            }
-            else if (kind == 7 || kind == 8)
-            {
-                string name = Str(U8());
+                Str(U8());                                          // transaction name
                 bool again = pos < data.Length && (U8() & 1) != 0;
-                if (kind == 8 && name != "") session.Batch("ROLLBACK TRANSACTION " + name, new List<Param>());   // to a savepoint
-                else
+                if (kind == 7) session.Commit();
+                else session.Rollback();
+                Env((byte)(kind == 7 ? 9 : 10), BBin(new byte[0]), BBin(BitConverter.GetBytes(txId)));
+                txId = 0;
+                if (!again)
                 {
-                    if (kind == 7) session.Commit();
-                    else session.Rollback();
-                    Env((byte)(kind == 7 ? 9 : 10), BBin(new byte[0]), BBin(BitConverter.GetBytes(txId)));
-                    txId = 0;
-                    if (again)
-                    {
-                        U8();
-                        session.Begin();
-                        Began();
-                    }
+                    Done(0xFD, 0, 0, 0);
+                    return;
                 }
             }
-            else if (kind == 9) session.Batch("SAVE TRANSACTION " + Str(U8()), new List<Param>());
-            else throw new Exception("unsupported transaction manager request " + kind);
-            Done(0xFD, 0, 0, 0);
-        }
-
-        void Began()
-        {
+            U8();                                                   // isolation level (not passed on)
+            session.Begin();
             txId = ++lastTxId;
             Env(8, BBin(BitConverter.GetBytes(txId)), BBin(new byte[0]));
+            Done(0xFD, 0, 0, 0);
         }
 
         void Error(string msg)
@@ -346,13 +332,12 @@ namespace SqlServerStub
             if (IsText(t.T)) t.Len = I32();
             else if (IsVar(t.T)) t.Len = U16();
             else if (t.T == 0x26 || t.T == 0x68 || t.T == 0x6D || t.T == 0x6F || IsDecimal(t.T)) t.Len = U8();
-            else if (t.T != 0x28 && t.T != 0x2A) throw new Exception($"unsupported parameter type 0x{t.T:X2}");
+            else throw new Exception($"unsupported parameter type 0x{t.T:X2}");
             if (IsDecimal(t.T))
             {
                 t.Prec = (byte)U8();
                 t.Scale = (byte)U8();
             }
-            if (t.T == 0x2A) t.Scale = (byte)U8();
             if (HasCollation(t.T)) pos += 5;
             return t;
         }
@@ -362,13 +347,12 @@ namespace SqlServerStub
             w.Write(t.T);
             if (IsText(t.T)) w.Write(t.Len);
             else if (IsVar(t.T)) w.Write((ushort)t.Len);
-            else if (t.T != 0x28 && t.T != 0x2A) w.Write((byte)t.Len);
+            else w.Write((byte)t.Len);
             if (IsDecimal(t.T))
             {
                 w.Write(t.Prec);
                 w.Write(t.Scale);
             }
-            if (t.T == 0x2A) w.Write(t.Scale);
             if (HasCollation(t.T)) w.Write(Collation);
         }
 
@@ -387,10 +371,7 @@ namespace SqlServerStub
                 0x68 => b[0] != 0,
                 0x6D => b.Length == 4 ? BitConverter.ToSingle(b) : BitConverter.ToDouble(b),
                 0x6A or 0x6C => ReadDecimal(b, t.Scale),
-                0x6F when b.Length == 4 => Epoch.AddDays(BitConverter.ToUInt16(b, 0)).AddMinutes(BitConverter.ToUInt16(b, 2)),
                 0x6F => Epoch.AddDays(BitConverter.ToInt32(b, 0)).AddMilliseconds((long)(BitConverter.ToUInt32(b, 4) / 0.3 + 0.5)),
-                0x28 => new DateTime(Le(b, 0, 3) * TimeSpan.TicksPerDay),
-                0x2A => new DateTime(Le(b, b.Length - 3, 3) * TimeSpan.TicksPerDay + Le(b, 0, b.Length - 3) * (long)Math.Pow(10, 7 - t.Scale)),
                 0xE7 or 0xEF or 0x63 => Encoding.Unicode.GetString(b),
                 0xA7 or 0xAF or 0x23 => Ansi.GetString(b),
                 _ => b,
@@ -427,27 +408,12 @@ namespace SqlServerStub
             return b;
         }
 
-        static byte[] DateTimeBytes(DateTime dt, int len)   // days since 1900, then 1/300 s (or minutes, for 4 bytes)
+        static byte[] DateTimeBytes(DateTime dt)   // days since 1900, then 1/300 s since midnight
         {
             int days = (dt.Date - Epoch).Days;
-            if (len == 4) return [.. LeBytes(days, 2), .. LeBytes((long)Math.Round(dt.TimeOfDay.TotalMinutes), 2)];
             long t300 = (long)(dt.TimeOfDay.Ticks / 10000.0 * 0.3 + 0.5);
             if (t300 >= 300L * 86400) return [.. LeBytes(days + 1, 4), 0, 0, 0, 0];
             return [.. LeBytes(days, 4), .. LeBytes(t300, 4)];
-        }
-
-        static byte[] DateTime2Bytes(DateTime dt, TypeInfo t)   // time in 10^-scale s (DATETIME2 only), then days since 0001
-        {
-            var date = LeBytes(dt.Ticks / TimeSpan.TicksPerDay, 3);
-            if (t.T == 0x28) return date;
-            return [.. LeBytes(dt.TimeOfDay.Ticks / (long)Math.Pow(10, 7 - t.Scale), t.Scale <= 2 ? 3 : t.Scale <= 4 ? 4 : 5), .. date];
-        }
-
-        static long Le(byte[] b, int from, int n)
-        {
-            long x = 0;
-            for (int i = n - 1; i >= 0; i--) x = x << 8 | b[from + i];
-            return x;
         }
 
         static byte[] LeBytes(long x, int n)
@@ -474,8 +440,7 @@ namespace SqlServerStub
                 0x68 => [(byte)(Convert.ToBoolean(v) ? 1 : 0)],
                 0x6D => t.Len == 4 ? BitConverter.GetBytes(Convert.ToSingle(v)) : BitConverter.GetBytes(Convert.ToDouble(v)),
                 0x6A or 0x6C => DecimalBytes(Convert.ToDecimal(v), t),
-                0x6F => DateTimeBytes(Convert.ToDateTime(v), t.Len),
-                0x28 or 0x2A => DateTime2Bytes(Convert.ToDateTime(v), t),
+                0x6F => DateTimeBytes(Convert.ToDateTime(v)),
                 0xA5 or 0xAD or 0x22 => (byte[])v,
                 0xA7 or 0xAF or 0x23 => Ansi.GetBytes(Convert.ToString(v, CultureInfo.InvariantCulture)),
                 _ => Encoding.Unicode.GetBytes(Convert.ToString(v, CultureInfo.InvariantCulture)),
