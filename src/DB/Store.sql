@@ -130,109 +130,11 @@ CREATE TABLE STR_TRN_PROD
     PRIMARY KEY (STR_PROD_UID)
 );
 
--- STR_TRN rows as they stood before each edit, under a CHANGE_SNO
-CREATE TABLE AASTRT0047
-(
-    CHANGE_SNO               SMALLINT      NOT NULL,
-    COMPANY_ID               VARCHAR(20)   NOT NULL,
-    STR_TRN_UID              VARCHAR(60)   NOT NULL,
-    STORE_ID                 VARCHAR(20),
-    RECPT_ISSUE_IND          VARCHAR(1),
-    STR_TRN_SNO              INT,
-    DISP_SRNO                INT,
-    STR_TRN_DT               DATETIME,
-    STR_TRN_TY_ID            VARCHAR(10),
-    BASE_TRN_CAT_ID          VARCHAR(10),
-    BASE_STR_TRN_TY_ID       VARCHAR(10),
-    STATUS                   SMALLINT,
-    NARRATION                VARCHAR(500),
-    SUB_AC_TY_IND            VARCHAR(10),
-    SUB_AC_CD                VARCHAR(20),
-    SUB_AC_NM                VARCHAR(100),
-    TSDT                     DATETIME,
-    STOCK_POST_DT            DATETIME,
-    STOCK_POST_TM            VARCHAR(6),
-    CURRENCY_ID              VARCHAR(10),
-    CONV_RATE                NUMERIC(18,6),
-    TRN_GS_CAT               VARCHAR(1),
-    CREATE_FROM_IND          VARCHAR(2),
-    UNIT_ID                  VARCHAR(20),
-    HLCC                     VARCHAR(1),
-    BACKDTTRN                VARCHAR(1),
-    LNKSEQNO                 VARCHAR(2),
-    SRC_REF_TRN_TYPE         VARCHAR(10),
-    SRC_REF_TRN_UID          VARCHAR(60),
-    TRANSFER_TYPE            VARCHAR(2),
-    TRANSFER_STORE_ID        VARCHAR(20),
-    TRANSFER_RECPT_ISSUE_IND VARCHAR(1),
-    TRANSFER_STR_TRN_SNO     INT,
-    TRANSFER_STR_TRN_UID     VARCHAR(60),
-    LNK_TYPE                 VARCHAR(2),
-    LNK_TRN_TY_ID            VARCHAR(10),
-    LNK_STORE_ID             VARCHAR(20),
-    LNK_RECPT_ISSUE_IND      VARCHAR(1),
-    LNK_STR_TRN_SNO          INT,
-    LNK_STR_TRN_UID          VARCHAR(60),
-    C_BY                     VARCHAR(30),
-    C_DT                     DATETIME,
-    UPDATE_BY                VARCHAR(30),
-    UPDATE_DT                DATETIME,
-    PRIMARY KEY (STR_TRN_UID, CHANGE_SNO)
-);
-
--- STR_TRN_PROD rows as they stood before each edit, under a CHANGE_SNO
-CREATE TABLE AASTRT0049
-(
-    CHANGE_SNO               SMALLINT      NOT NULL,
-    COMPANY_ID               VARCHAR(20)   NOT NULL,
-    STR_PROD_UID             VARCHAR(70)   NOT NULL,
-    STR_TRN_UID              VARCHAR(60)   NOT NULL,
-    STORE_ID                 VARCHAR(20),
-    RECPT_ISSUE_IND          VARCHAR(1),
-    STR_TRN_SNO              INT,
-    PROD_SNO                 INT,
-    PROD_ID                  VARCHAR(30),
-    UOM_ID                   VARCHAR(10),
-    UOM_ID_BASE              VARCHAR(10),
-    UOM_CONV_FACTOR_BASE     NUMERIC(18,6),
-    RECPT_ISSUE_QTY          NUMERIC(18,4),
-    LAND_RATE_BASE           NUMERIC(28,10),
-    LAND_VAL_BASE            NUMERIC(18,4),
-    TQ                       NUMERIC(18,4),
-    TLRB                     NUMERIC(18,4),
-    DN_STR_TRN_DT            DATETIME,
-    DN_STATUS                SMALLINT,
-    DN_SUB_AC_TY_IND         VARCHAR(10),
-    DN_SUB_AC_CD             VARCHAR(20),
-    DN_STR_TRN_TY_ID         VARCHAR(10),
-    DSTR_TRN_SNO             INT,
-    DN_STOCK_POST_DT         DATETIME,
-    DN_STOCK_POST_TM         VARCHAR(6),
-    STATUS_IND               SMALLINT,
-    TRN_GS_CAT               VARCHAR(1),
-    DE_IND                   VARCHAR(1),
-    DISP_SRNO                INT,
-    CREATE_FROM_IND          VARCHAR(2),
-    BASE_STR_TRN_TY_ID       VARCHAR(10),
-    LNKSEQNO                 VARCHAR(2),
-    COST_ID                  VARCHAR(20),
-    MR_TRN_UID               VARCHAR(60),
-    MR_PROD_UID              VARCHAR(70),
-    TRANSFER_TYPE            VARCHAR(2),
-    TRANSFER_STORE_ID        VARCHAR(20),
-    TRANSFER_RECPT_ISSUE_IND VARCHAR(1),
-    TRANSFER_STR_TRN_SNO     INT,
-    TRANSFER_STR_TRN_UID     VARCHAR(60),
-    TRANSFER_STR_PROD_UID    VARCHAR(70),
-    TRANSFER_PROD_SNO        INT,
-    LNK_TYPE                 VARCHAR(2),
-    LNK_STR_TRN_UID          VARCHAR(60),
-    LNK_STR_PROD_UID         VARCHAR(70),
-    LNK_STORE_ID             VARCHAR(20),
-    LNK_RECPT_ISSUE_IND      VARCHAR(1),
-    LNK_STR_TRN_SNO          INT,
-    PRIMARY KEY (STR_PROD_UID, CHANGE_SNO)
-);
+-- STR_TRN and STR_TRN_PROD rows as they stood before each edit, under a CHANGE_SNO
+SELECT 0 AS CHANGE_SNO, A.* INTO AASTRT0047 FROM STR_TRN A WHERE 1 = 0;
+ALTER TABLE AASTRT0047 ADD PRIMARY KEY (STR_TRN_UID, CHANGE_SNO);
+SELECT 0 AS CHANGE_SNO, B.* INTO AASTRT0049 FROM STR_TRN_PROD B WHERE 1 = 0;
+ALTER TABLE AASTRT0049 ADD PRIMARY KEY (STR_PROD_UID, CHANGE_SNO);
 
 CREATE TABLE STR_TRN_SNO
 (

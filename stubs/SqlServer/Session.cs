@@ -63,7 +63,7 @@ CREATE FUNCTION getutcdate() RETURNS timestamp LANGUAGE sql AS $$SELECT date_tru
         // Creates a fresh database and loads the T-SQL script into it; sessions then connect to it.
         public static void Setup(string scriptPath)
         {
-            string db = Environment.GetEnvironmentVariable("SQLSERVER_STUB_DB") ?? "sqlserver_stub";
+            string db = "sqlserver_stub";
             ConnString = "Host=/var/run/postgresql;Username=" + Environment.UserName + ";Pooling=false;Database=";
             using (var admin = new NpgsqlConnection(ConnString + "postgres"))
             {

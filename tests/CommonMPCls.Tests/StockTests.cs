@@ -23,6 +23,41 @@ namespace CommonMPCls.Tests
         }
 
         [Fact]
+        public void Str_Trn_Update_PostsAReceipt_FromItsLinkedQLines()
+        {
+            string strComp = fnCompany();
+            fnScalar("INSERT INTO STR_TRN (COMPANY_ID, STR_TRN_UID, STORE_ID, RECPT_ISSUE_IND, STR_TRN_SNO, BASE_STR_TRN_TY_ID, TRN_GS_CAT, TSDT) VALUES (@p0, @p1, @p2, 'L', 1, 'L1', 'G', '2026/11/03')",
+                     strComp, "L-" + strComp, strComp + "A");
+            fnScalar("INSERT INTO STR_TRN_PROD (COMPANY_ID, STR_PROD_UID, STR_TRN_UID, STORE_ID, RECPT_ISSUE_IND, PROD_SNO, PROD_ID, UOM_CONV_FACTOR_BASE, RECPT_ISSUE_QTY, LAND_RATE_BASE, LAND_VAL_BASE, BASE_STR_TRN_TY_ID, LNKSEQNO, LNK_STR_TRN_UID) "
+                     + "VALUES (@p0, @p1, @p1, @p2, 'Q', 1, 'P1', 12, 2, 60, 120, 'L1', '1', @p1)", strComp, "L-" + strComp, strComp + "A");
+
+            Assert.Equal("5", fnPost(strComp, "L-" + strComp)["RetVal"]);
+
+            Assert.Equal(24m, fnStock(strComp + "A"));
+            Assert.Equal(5m, fnDec("SELECT AVG_RATE FROM STR_PROD_STOCK WHERE STORE_ID = @p0", strComp + "A"));
+            Assert.Equal(5m, fnDec("SELECT STATUS_IND FROM STR_TRN_PROD WHERE STR_TRN_UID = @p0", "L-" + strComp));
+        }
+
+        [Fact]
+        public void Str_Trn_Update_ServiceTransaction_IsStampedWithoutStock()
+        {
+            string strComp = fnCompany();
+            foreach (string str in new[] { "S-", "SL-" })
+            {
+                fnScalar("INSERT INTO STR_TRN (COMPANY_ID, STR_TRN_UID, STORE_ID, RECPT_ISSUE_IND, TRN_GS_CAT, TSDT, LNK_STR_TRN_UID) VALUES (@p0, @p1, @p2, 'I', 'S', '2026/11/03', @p3)",
+                         strComp, str + strComp, strComp + "A", str == "S-" ? null : "S-" + strComp);
+                fnScalar("INSERT INTO STR_TRN_PROD (COMPANY_ID, STR_PROD_UID, STR_TRN_UID, STORE_ID, RECPT_ISSUE_IND, PROD_ID, RECPT_ISSUE_QTY, LNK_STR_TRN_UID) VALUES (@p0, @p1, @p1, @p2, 'I', 'P1', 1, @p3)",
+                         strComp, str + strComp, strComp + "A", str == "S-" ? null : "S-" + strComp);
+            }
+
+            Assert.Equal("5", fnPost(strComp, "S-" + strComp)["RetVal"]);
+
+            Assert.Equal(2m, fnDec("SELECT COUNT(*) FROM STR_TRN WHERE COMPANY_ID = @p0 AND STATUS = 5 AND CONVERT(VARCHAR, STOCK_POST_DT, 111) = '2026/11/03'", strComp));
+            Assert.Equal(2m, fnDec("SELECT COUNT(*) FROM STR_TRN_PROD WHERE COMPANY_ID = @p0 AND STATUS_IND = 5", strComp));
+            Assert.Equal(0m, fnDec("SELECT COUNT(*) FROM STR_PROD_STOCK WHERE STORE_ID = @p0", strComp + "A"));
+        }
+
+        [Fact]
         public void fnMatIssueSaveCom_SavesAnIssue_AndPostsItAtTheAverageRate()
         {
             string strComp = fnCompany();
