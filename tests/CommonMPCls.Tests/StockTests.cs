@@ -121,6 +121,28 @@ namespace CommonMPCls.Tests
         }
 
         [Fact]
+        public void fnMatIssueSaveCom_IssueAgainstARequest_UpdatesItsStatus_AndAnEditTakesTheIssueBack()
+        {
+            string strComp = fnCompany();
+            string strUid = "1-I-" + strComp + "A-" + strComp;
+            fnPost(strComp, fnOpening(strComp, strComp + "A", "2026/11/01", 10, 50));
+            fnScalar("INSERT INTO STR_MR (MR_TRN_UID, STATUS) VALUES (@p0, 1)", "MR" + strComp);
+            fnScalar("INSERT INTO STR_MR_PROD (MR_PROD_UID, MR_TRN_UID, REQ_QTY, ISSUE_QTY, STATUS_IND) VALUES (@p0, @p1, 6, 0, 1)", "MR" + strComp + "-1", "MR" + strComp);
+
+            Assert.Equal("5", fnSave(strComp, fnIssue(strComp + "A", "10/11/2026", "4", strMr: "MR" + strComp))["RETURN"]);
+
+            Assert.Equal(4m, fnDec("SELECT ISSUE_QTY FROM STR_MR_PROD WHERE MR_TRN_UID = @p0", "MR" + strComp));
+            Assert.Equal(2m, fnDec("SELECT STATUS FROM STR_MR WHERE MR_TRN_UID = @p0", "MR" + strComp));
+            string strDttm = (string)fnScalar("SELECT CONVERT(VARCHAR, UPDATE_DT, 121) FROM STR_TRN WHERE STR_TRN_UID = @p0", strUid);
+
+            Assert.Equal("5", fnSave(strComp, fnIssue(strComp + "A", "10/11/2026", "3", strMode: "OPEN", strUid: strUid, strLastBy: "U1", strLastDttm: strDttm))["RETURN"]);
+
+            Assert.Equal(0m, fnDec("SELECT ISSUE_QTY FROM STR_MR_PROD WHERE MR_TRN_UID = @p0", "MR" + strComp));
+            Assert.Equal(1m, fnDec("SELECT STATUS_IND FROM STR_MR_PROD WHERE MR_TRN_UID = @p0", "MR" + strComp));
+            Assert.Equal(1m, fnDec("SELECT STATUS FROM STR_MR WHERE MR_TRN_UID = @p0", "MR" + strComp));
+        }
+
+        [Fact]
         public void Str_Trn_Update_BackDatedPosting_RepricesTheLaterIssue()
         {
             string strComp = fnCompany();

@@ -74,7 +74,8 @@ namespace CommonMPCls.Tests
 
         /// <summary>One issue document (TRN_INFO) of one line of P1, as the front end sends it.</summary>
         public static string fnIssue(string strStore, string strDt, string strQty, string strBase = "I1", string strTo = null,
-                                     string strMode = "NEW", string strUid = null, string strLastBy = null, string strLastDttm = null)
+                                     string strMode = "NEW", string strUid = null, string strLastBy = null, string strLastDttm = null,
+                                     string strMr = null)
         {
             return Newtonsoft.Json.JsonConvert.SerializeObject(new[]
             {
@@ -84,7 +85,11 @@ namespace CommonMPCls.Tests
                     ISSUE_DT = strDt, STOCK_POST_DT = strDt, ISSUE_STR = strStore, TRN_SNO = "1", TRN_TYPE = strBase,
                     BASE_TRN_TYPE = strBase, TRNSF_STR = strTo, BACKDATED_ENTRY = "0", NARRATION = "issue",
                     SRC_REF_TRN_TYPE = "", SRC_REF_TRN_UID = "",
-                    ITEM_INFO = new[] { new { PROD_ID = "P1", UOM = "NOS", BU = "NOS", UOM_CONV_FACT = "1", ISSUE_QTY = strQty } }
+                    ITEM_INFO = new[]
+                    {
+                        new { PROD_ID = "P1", UOM = "NOS", BU = "NOS", UOM_CONV_FACT = "1", ISSUE_QTY = strQty,
+                              MR_TRN_UID = strMr, MR_PROD_UID = strMr == null ? null : strMr + "-1" }
+                    }
                 }
             });
         }
