@@ -19,7 +19,8 @@ namespace CommonMPCls.Tests
 
             Assert.StartsWith("INSERT INTO STR_TRN(", strSql);
             string[] strCols = strSql.Substring(strSql.IndexOf('(') + 1, strSql.IndexOf(')') - strSql.IndexOf('(') - 1).Split(',');
-            string[] strVals = strSql.Substring(strSql.IndexOf("VALUES (") + 8).TrimEnd(')').Split(',');
+            int iValues = strSql.IndexOf(" VALUES (") + 9;
+            string[] strVals = strSql.Substring(iValues, strSql.Length - iValues - 1).Split(',');
             Assert.Equal(strCols.Length, strVals.Length);
             Assert.Equal("'it''s'", strVals[System.Array.IndexOf(strCols, "NARRATION")]);
             Assert.Equal("GETDATE()", strVals[System.Array.IndexOf(strCols, "C_DT")]);
