@@ -3,7 +3,6 @@
 // as SQL Server does with inline functions.
 using System;
 using System.Collections.Generic;
-using System.Text;
 using System.Text.RegularExpressions;
 
 namespace SqlServerStub
