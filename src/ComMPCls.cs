@@ -2020,11 +2020,11 @@ namespace CommonMPCls
                         DataRow[] tsdtTarget = dt.Select("tax_id='" + taxt.Trim() + "'");
                         if (tsdtTarget.Length>0 )
                         {
-                            decimal gtotNew = Convert.ToDecimal(vgobjtax.Rows[ctr]["pricetaxper"].ToString().Trim() != "" ? vgobjtax.Rows[ctr]["pricetaxper"].ToString().Trim() : "0");
+                            decimal gtotNew = Convert.ToDecimal(vgobjtax.Rows[ctr]["taxper"].ToString().Trim() != "" ? vgobjtax.Rows[ctr]["taxper"].ToString().Trim() : "0");
                             Double dind = tsdtTarget[0][4].ToString().Trim() == "" ? 0 : Convert.ToDouble(tsdtTarget[0][5]);
                             if (!(dind >= 1) || !(dind <= 16))
                             {
-                                decimal taxGtot = tsdtTarget[0][3].ToString().Trim() == "" ? Convert.ToDecimal(0) :   Convert.ToDecimal(tsdtTarget[0][4]);           
+                                decimal taxGtot = tsdtTarget[0][3].ToString().Trim() == "" ? Convert.ToDecimal(0) :   Convert.ToDecimal(tsdtTarget[0][3]);           
                                 // A tax on another tax adds a percentage of that tax. Example: 10%
                                 // of a 5% tax adds 0.5 to the inclusive total.
                                 gtot =  gtotNew * taxGtot / Convert.ToDecimal(100);

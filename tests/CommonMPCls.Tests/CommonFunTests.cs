@@ -88,6 +88,22 @@ namespace CommonMPCls.Tests
         }
 
         [Fact]
+        public void Compute_Prize_IncTax_AddsATaxOnAnotherTax_AsItsPercentageOfThatTax()
+        {
+            string strComp = fnCompany();
+            fnScalar("INSERT INTO PO_TAX (COMPANY_ID, TAX_ID, COMPUTE_SEQ_NO, INCL_IN_PRICE, TAX_PER, T_IND, DISC_IND) VALUES (@p0, 'VAT', 1, 1, 5, 'V', 0)", strComp);
+            fnScalar("INSERT INTO PO_TAX (COMPANY_ID, TAX_ID, COMPUTE_SEQ_NO, INCL_IN_PRICE, TAX_PER, T_IND, DISC_IND) VALUES (@p0, 'CESS', 2, 1, 10, 'C', 0)", strComp);
+            fnScalar("INSERT INTO PO_TAX_TARGET (COMPANY_ID, TAX_ID, TARGET_TAX_ID) VALUES (@p0, 'VAT', 'BAS')", strComp);
+            fnScalar("INSERT INTO PO_TAX_TARGET (COMPANY_ID, TAX_ID, TARGET_TAX_ID) VALUES (@p0, 'CESS', 'VAT')", strComp);
+            fnScalar("INSERT INTO AAGL0M0002 (COMPANY_ID, TAX_CC_ID, TAX_PER, TAX_COMP_IND, INCL_IN_PRICE) VALUES (@p0, 5, 5, 'V', 1)", strComp);
+
+            Hashtable ht = new ComMPCls().Compute_Prize_IncTax(strConn, strComp, "", "1000", "0", "5", "CESS");
+
+            Assert.Equal("SUCCESS", ht["OUTPUT"]);
+            Assert.Equal(5.5m, Convert.ToDecimal(ht["tot_incl_per"]));
+        }
+
+        [Fact]
         public void DBConTrn_RollbackLeavesNothing_CommitKeeps()
         {
             string strComp = fnCompany();
