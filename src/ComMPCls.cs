@@ -2060,8 +2060,9 @@ namespace CommonMPCls
                 }
 
                 
-                // Rows are worked in table order. Each tax amount is added to vgobjamt, so a later
-                // row whose target is an earlier tax finds that amount.
+                // Rows are worked in table order. Each tax's amount on the price's scale (its base
+                // times its rate) is added to vgobjamt, so a later row whose target is an earlier
+                // tax finds that amount.
                 for (int ctr = 0; vgobjtax.Rows.Count > ctr; ctr++)
                 {
                     
@@ -2103,7 +2104,7 @@ namespace CommonMPCls
 
                     drnew1 = vgobjamt.NewRow();  
                     drnew1["ttid"] = vgobjtax.Rows[ctr]["taxid"].ToString().Trim();
-                    drnew1["amt"] = vgobjtax.Rows[ctr]["tax_amt"].ToString().Trim();
+                    drnew1["amt"] = (final_taamt * tax_per / Convert.ToDecimal(100)).ToString();
                     vgobjamt.Rows.Add(drnew1);                 
                 }
 

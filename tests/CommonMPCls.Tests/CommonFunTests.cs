@@ -97,10 +97,13 @@ namespace CommonMPCls.Tests
             fnScalar("INSERT INTO PO_TAX_TARGET (COMPANY_ID, TAX_ID, TARGET_TAX_ID) VALUES (@p0, 'CESS', 'VAT')", strComp);
             fnScalar("INSERT INTO AAGL0M0002 (COMPANY_ID, TAX_CC_ID, TAX_PER, TAX_COMP_IND, INCL_IN_PRICE) VALUES (@p0, 5, 5, 'V', 1)", strComp);
 
-            Hashtable ht = new ComMPCls().Compute_Prize_IncTax(strConn, strComp, "", "1000", "0", "5", "CESS");
+            Hashtable ht = new ComMPCls().Compute_Prize_IncTax(strConn, strComp, "", "1055", "0", "5", "CESS");
 
             Assert.Equal("SUCCESS", ht["OUTPUT"]);
             Assert.Equal(5.5m, Convert.ToDecimal(ht["tot_incl_per"]));
+            DataRow dr = ((DataTable)ht["trs1"]).Select("taxid = 'CESS'")[0];
+            Assert.Equal(5m, Math.Round(Convert.ToDecimal(dr["tax_amt"]), 6));
+            Assert.Equal(50m, Math.Round(Convert.ToDecimal(dr["taxable_amt"]), 6));
         }
 
         [Fact]
