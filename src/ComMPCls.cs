@@ -391,7 +391,7 @@ namespace CommonMPCls
                 else if (RUNMODE == "2") {
                     // Batch mode collects posted transactions in posting date and time order, so
                     // that each one is repriced after the one before it.
-                    StrQuery = "SELECT STR_TRN_UID FROM STR_TRN WHERE COMPANY_ID='" + SqlText(CompID) + "' AND STOCK_POST_DT >='GETDATE()' AND STATUS=5" +
+                    StrQuery = "SELECT STR_TRN_UID FROM STR_TRN WHERE COMPANY_ID='" + SqlText(CompID) + "' AND STOCK_POST_DT >=GETDATE() AND STATUS=5" +
                         " ORDER BY STOCK_POST_DT,STOCK_POST_TM";
 
                     DataTable dtbef = objTrn.GetDataTable(StrQuery);
@@ -404,7 +404,7 @@ namespace CommonMPCls
 
                             DataRow drNew1 = dtTraNos.NewRow();
                             drNew1["SNO"] = vtsp;
-                            drNew1["STRTRNUID"] = drbef["ROWNUM"].ToString().Trim();
+                            drNew1["STRTRNUID"] = drbef["STR_TRN_UID"].ToString().Trim();
                             dtTraNos.Rows.Add(drNew1);
                          }
                     }
@@ -450,9 +450,9 @@ namespace CommonMPCls
 
                             if (vstockissueind == "2")
                             {
-                                vtsdt = dtstrt.Rows[0]["STOCKPOSTDT"].ToString().Trim();
+                                vtsdt = dtstrt.Rows[0]["STOCK_POST_DT"].ToString().Trim();
                                 vstm1 = dtstrt.Rows[0]["STOCK_POST_TM"].ToString().Trim();
-                                vdtrec = dtstrt.Rows[0]["STOCKPOSTDT1"].ToString().Trim();
+                                vdtrec = dtstrt.Rows[0]["STOCK_POST_DT1"].ToString().Trim();
                             }
                         }
                         else
@@ -1145,7 +1145,7 @@ namespace CommonMPCls
                                                 }
                                                 else if (Fn_Calc_FifoamtRes["RetVal"].ToString().Trim() == "5")
                                                 {
-                                                    a1lrb = Convert.ToDecimal(Fn_Calc_FifoamtRes["RateAmt"]) * a1quantsle;
+                                                    a1lrb = a1quantsle == 0 ? 0 : Convert.ToDecimal(Fn_Calc_FifoamtRes["RateAmt"]) / a1quantsle;
                                                     a1lvb = Convert.ToDecimal(Fn_Calc_FifoamtRes["RateAmt"]);
                                                 }
                                             }
@@ -1238,7 +1238,6 @@ namespace CommonMPCls
                                                 return htResult; 
                                             }
 
-                                            vvstockqty = vvstockqty - (a1quantsle * a1uomconvbase);
 
                                         }
 
@@ -1267,7 +1266,7 @@ namespace CommonMPCls
                                                 }
                                                 else if (Fn_Calc_FifoamtRes["RetVal"].ToString().Trim() == "5")
                                                 {
-                                                    a1lrb = Convert.ToDecimal(Fn_Calc_FifoamtRes["RateAmt"]) * a1quantsle;
+                                                    a1lrb = a1quantsle == 0 ? 0 : Convert.ToDecimal(Fn_Calc_FifoamtRes["RateAmt"]) / a1quantsle;
                                                     a1lvb = Convert.ToDecimal(Fn_Calc_FifoamtRes["RateAmt"]);
                                                 }
                                             }

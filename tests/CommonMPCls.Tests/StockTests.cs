@@ -167,7 +167,38 @@ namespace CommonMPCls.Tests
             Assert.Equal("5", fnSave(strComp, fnIssue(strComp + "F", "20/11/2026", "4"))["RETURN"]);
 
             Assert.Equal(20m, fnDec("SELECT LAND_VAL_BASE FROM STR_TRN_PROD WHERE STR_TRN_UID = @p0", "1-I-" + strComp + "F-" + strComp));
+            Assert.Equal(5m, fnDec("SELECT LAND_RATE_BASE FROM STR_TRN_PROD WHERE STR_TRN_UID = @p0", "1-I-" + strComp + "F-" + strComp));
             Assert.Equal(110m, fnDec("SELECT STOCK_VAL FROM STR_PROD_STOCK WHERE STORE_ID = @p0", strComp + "F"));
+        }
+
+        [Fact]
+        public void Str_Trn_Update_L3LineInAFifoStore_TakesTheLayersValue_AtItsRatePerUnit()
+        {
+            string strComp = fnCompany();
+            fnPost(strComp, fnOpening(strComp, strComp + "F", "2026/11/01", 10, 50));
+            fnScalar("INSERT INTO STR_TRN (COMPANY_ID, STR_TRN_UID, STORE_ID, RECPT_ISSUE_IND, STR_TRN_SNO, BASE_STR_TRN_TY_ID, TRN_GS_CAT, TSDT) VALUES (@p0, @p1, @p2, 'L', 1, 'L3', 'G', '2026/11/03')",
+                     strComp, "L-" + strComp, strComp + "F");
+            fnScalar("INSERT INTO STR_TRN_PROD (COMPANY_ID, STR_PROD_UID, STR_TRN_UID, STORE_ID, RECPT_ISSUE_IND, PROD_SNO, PROD_ID, UOM_CONV_FACTOR_BASE, RECPT_ISSUE_QTY, BASE_STR_TRN_TY_ID, LNKSEQNO, LNK_STR_TRN_UID) "
+                     + "VALUES (@p0, @p1, @p1, @p2, 'Q', 1, 'P1', 1, 4, 'L3', '1', @p1)", strComp, "L-" + strComp, strComp + "F");
+
+            Assert.Equal("5", fnPost(strComp, "L-" + strComp)["RetVal"]);
+
+            Assert.Equal(5m, fnDec("SELECT LAND_RATE_BASE FROM STR_TRN_PROD WHERE STR_TRN_UID = @p0", "L-" + strComp));
+            Assert.Equal(20m, fnDec("SELECT LAND_VAL_BASE FROM STR_TRN_PROD WHERE STR_TRN_UID = @p0", "L-" + strComp));
+        }
+
+        [Fact]
+        public void Str_Trn_Update_IssueLinkedToATransferReceipt_InARunningBalanceStore_TakesItsQuantityOnce()
+        {
+            string strComp = fnCompany();
+            fnPost(strComp, fnOpening(strComp, strComp + "A", "2026/11/01", 10, 50));
+            fnSave(strComp, fnIssue(strComp + "A", "10/11/2026", "4", "I2", strComp + "N"), "0");
+            fnScalar("UPDATE STR_STORE SET STOCK_IND = 1 WHERE STORE_ID = @p0", strComp + "N");
+            fnScalar("UPDATE STR_TRN SET STATUS = 0 WHERE COMPANY_ID = @p0", strComp);
+
+            Assert.Equal("5", fnPost(strComp, "1-I-" + strComp + "A-" + strComp)["RetVal"]);
+
+            Assert.Equal(0m, fnStock(strComp + "N"));
         }
 
         [Fact]
