@@ -27,7 +27,8 @@ namespace CommonMPCls.DAL
                     Con.Open();
                     Cmd.Connection = Con;
                     Cmd.CommandText = Query;
-                    Result = (byte[])Cmd.ExecuteScalar();
+                    object objResult = Cmd.ExecuteScalar();
+                    Result = objResult == DBNull.Value ? null : (byte[])objResult;
                     Cmd.Dispose();
                     Con.Close();
                 }

@@ -134,11 +134,13 @@ namespace CommonMPCls.Tests
             objTrn.OpenConnection();
             Assert.Equal("1", objTrn.ExecProcedurebyte("INSERT INTO " + strTable + " (SITE_ID, STUDENT_ID, IMG_SNO, STUDENT_IMG) VALUES (@SITE_ID, @STUDENT_ID, @IMG_SNO, @STUDENT_IMG)", "S1", "G1", "1", bytImg));
             Assert.Equal("1", objTrn.UpdateProcedurebyte("UPDATE " + strTable + " SET DD_IND = @DD_IND WHERE SITE_ID = @COMPANY_ID AND STUDENT_ID = @GUEST_ID", "S1", "G1", bytDoc, 1));
+            Assert.Equal("1", objTrn.ExecProcedurebyte("INSERT INTO " + strTable + " (SITE_ID, STUDENT_ID, IMG_SNO, STUDENT_IMG) VALUES (@SITE_ID, @STUDENT_ID, @IMG_SNO, @STUDENT_IMG)", "S1", "G2", "2", null));
             objTrn.CloseConnection(true);
 
             DBCon objCon = new DBCon(strConn);
             Assert.Equal(bytImg, objCon.GetBytevalue("SELECT STUDENT_IMG FROM " + strTable + " WHERE IMG_SNO = 1"));
             Assert.Equal(bytDoc, objCon.GetBytevalue("SELECT DD_IND FROM " + strTable + " WHERE IMG_SNO = 1"));
+            Assert.Null(objCon.GetBytevalue("SELECT STUDENT_IMG FROM " + strTable + " WHERE IMG_SNO = 2"));
         }
     }
 }
