@@ -45,7 +45,7 @@ namespace CommonMPCls.DAL
                 {
                     if (strColType.Trim() == "#")
                     {
-                        if (strValue != null)
+                        if (!string.IsNullOrEmpty(strValue))
                         {
                             strQry2 = strColumnName;
                             if (strValue == ("")) //Please dont modify this place
@@ -54,6 +54,7 @@ namespace CommonMPCls.DAL
                         }
                         else
                         {
+                            strQry2 = strColumnName;
                             strQry1 = "NULL";
                         }
                     }
@@ -68,6 +69,7 @@ namespace CommonMPCls.DAL
                         }
                         else
                         {
+                            strQry2 = strColumnName;
                             strQry1 = "NULL";
                         }
 
@@ -77,7 +79,7 @@ namespace CommonMPCls.DAL
                 {
                     if (strColType.Trim() == "#")
                     {
-                        if (strValue != null)
+                        if (!string.IsNullOrEmpty(strValue))
                         {
                             strQry2 = strQry2 + "," + strColumnName;
                             if (strValue == ("")) //Please dont modify this place
@@ -168,7 +170,7 @@ namespace CommonMPCls.DAL
                 {
                     if (strColType.Trim() == "#")
                     {
-                        if (strValue != null)
+                        if (!string.IsNullOrEmpty(strValue))
                         {
                             strQry1 = strColumnName + "=" + strValue;
                         }
@@ -195,7 +197,7 @@ namespace CommonMPCls.DAL
                     if (strColType.Trim() == "#")
                     {
                         strQry2 = strQry2 + "," + strColumnName;
-                        if (strValue != null)
+                        if (!string.IsNullOrEmpty(strValue))
                         {
                             strQry1 = strQry1 + "," + strColumnName + "=" + strValue;
                         }

@@ -14,6 +14,7 @@ namespace CommonMPCls.Tests
             ht.Add("NARRATION", "it's");
             ht.Add("SUB_AC_CD", null);
             ht.Add("#C_DT", "GETDATE()");
+            ht.Add("#QTY", "");
 
             string strSql = Util.Insert_Data("STR_TRN", ht);
 
@@ -24,7 +25,8 @@ namespace CommonMPCls.Tests
             Assert.Equal(strCols.Length, strVals.Length);
             Assert.Equal("'it''s'", strVals[System.Array.IndexOf(strCols, "NARRATION")]);
             Assert.Equal("GETDATE()", strVals[System.Array.IndexOf(strCols, "C_DT")]);
-            // A NULL value is written as NULL, or left out when it comes first, which stores NULL all the same.
+            Assert.Equal("NULL", strVals[System.Array.IndexOf(strCols, "QTY")]);
+            // A NULL value is written as NULL.
             int iNull = System.Array.IndexOf(strCols, "SUB_AC_CD");
             Assert.True(iNull < 0 || strVals[iNull] == "NULL");
         }
@@ -36,6 +38,7 @@ namespace CommonMPCls.Tests
             ht.Add("NARRATION", "it's");
             ht.Add("STATUS", null);
             ht.Add("#UPDATE_DT", "GETDATE()");
+            ht.Add("#QTY", "");
 
             string strSql = Util.Update_Data("STR_TRN", ht, "STR_TRN_UID = 'U1'");
 
@@ -44,6 +47,7 @@ namespace CommonMPCls.Tests
             Assert.Contains("NARRATION= 'it''s'", strSql);
             Assert.Contains("STATUS= NULL", strSql);
             Assert.Contains("UPDATE_DT=GETDATE()", strSql);
+            Assert.Contains("QTY=NULL", strSql);
         }
 
         [Fact]
