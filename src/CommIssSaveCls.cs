@@ -77,6 +77,7 @@ namespace CommonMPCls
             dtCopy.Columns.Add("RProdSno", typeof(long));
             dtCopy.Columns.Add("DIProdSno", typeof(long));
             dtCopy.Columns.Add("Rtrnsno", typeof(int));
+            dtCopy.Columns.Add("Rdispsrno", typeof(long));
             dtCopy.Columns.Add("DItrnsno", typeof(int));
             dtCopy.Columns.Add("RStrTrnUid", typeof(string));
             dtCopy.Columns.Add("DistrTrnuid", typeof(string));
@@ -123,6 +124,7 @@ namespace CommonMPCls
                 {
                     sTrnMode = "";
                     sHlcc = "";
+                    HOStock = false;
                     sBaseTrnType = "";
                     sTrnType = "";
                     sTrnsfToStrId = "";
@@ -608,6 +610,7 @@ namespace CommonMPCls
 
                                     DataRow dr = dtCopy.NewRow();
                                     dr["Rtrnsno"] = iTrnSno_to;
+                                    dr["Rdispsrno"] = iDispSrno_to;
                                     dr["RProdSno"] = iDOIProdsno;
                                     dr["storeid"] = sTrnSfStrId;
                                     dr["RStrTrnUid"] = TrnFromUId;
@@ -618,6 +621,8 @@ namespace CommonMPCls
                                     drDupsTrn[0]["RProdSno"] = Convert.ToInt32(drDupsTrn[0]["RProdSno"].ToString().Trim() == "" ? "0" : drDupsTrn[0]["RProdSno"].ToString().Trim()) + 1;
                                     iDOIProdsno = iRProdsno;
                                     TrnFromUId = drDupsTrn[0]["RStrTrnUid"].ToString().Trim();
+                                    iTrnSno_to = Convert.ToInt64(drDupsTrn[0]["Rtrnsno"]);
+                                    iDispSrno_to = Convert.ToInt64(drDupsTrn[0]["Rdispsrno"]);
                                 }
                                 if (iDOIProdsno == 0)
                                 {
@@ -777,6 +782,7 @@ namespace CommonMPCls
                                         iDIProdsno = iRProdsno;
                                         TrnStockUId = drDupsTrn1[0]["DistrTrnuid"].ToString().Trim();
                                         iTrnSno1 = iTrnstore_tr;
+                                        iDispSrno1 = iDispSrno_to;
                                     }
                                     if (iDIProdsno == 0)
                                     {
@@ -964,7 +970,7 @@ namespace CommonMPCls
                             List<TRN_INFO> ot_Info = oTrn_Info.Where(o => o.TRN_SNO == sRowTrnSno).ToList();
                             if (ot_Info.Count > 0)
                             {
-                                if (ot_Info[0].SRC_REF_TRN_TYPE.ToString().Trim() == "PHYISS")
+                                if ((ot_Info[0].SRC_REF_TRN_TYPE ?? "").Trim() == "PHYISS")
                                 {
                                     if (Post_Stock_Ledger == "1") sStatusInd = "5"; else sStatusInd = "1";
                                     StrQuery = " UPDATE STR_PHY_RECON SET STATUS_IND=" + sStatusInd + ",ISS_STR_TRN_UID= '" + fnSqlText(dr["STRTRNUID"].ToString().Trim()) + "' "
@@ -977,7 +983,7 @@ namespace CommonMPCls
                                         return fnRetOutput(htRet, sRetVal, sOutput);
                                     }
                                 }
-                                else if (ot_Info[0].SRC_REF_TRN_TYPE.ToString().Trim() == "PHYRET")
+                                else if ((ot_Info[0].SRC_REF_TRN_TYPE ?? "").Trim() == "PHYRET")
                                 {
                                     if (Post_Stock_Ledger == "1") sStatusInd = "5"; else sStatusInd = "1";
                                     StrQuery = " UPDATE STR_PHY_RECON SET STATUS_IND=" + sStatusInd + ",RET_STR_TRN_UID= '" + fnSqlText(dr["STRTRNUID"].ToString().Trim()) + "' "

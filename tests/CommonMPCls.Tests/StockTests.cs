@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Data;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using static CommonMPCls.Tests.TestDb;
 
@@ -215,6 +216,26 @@ namespace CommonMPCls.Tests
             Assert.Equal(5m, fnDec("SELECT STATUS FROM STR_TRN WHERE STR_TRN_UID = @p0", "1-I-" + strComp + "N-" + strComp));
             Assert.Equal(20m, fnDec("SELECT LAND_VAL_BASE FROM STR_TRN_PROD WHERE STR_PROD_UID = @p0", "1-1-R-" + strComp + "N-" + strComp));
             Assert.Equal(0m, fnDec("SELECT COUNT(*) FROM STR_PROD_STOCK WHERE STORE_ID = @p0", strComp + "N"));
+        }
+
+        [Fact]
+        public void fnMatIssueSaveCom_LineTransfers_KeepEachStoresReceiptAndDirectIssueNumbers()
+        {
+            string strComp = fnCompany();
+            fnScalar("INSERT INTO STR_TRN_SNO (COMPANY_ID, STORE_ID, RECPT_ISSUE_IND, TRN_SNO, DISP_SNO) VALUES (@p0, @p1, 'R', 5, 5)", strComp, strComp + "N");
+            JArray ja = JArray.Parse(fnIssue(strComp + "A", "10/11/2026", "1", "I2"));
+            JArray jaItems = (JArray)ja[0]["ITEM_INFO"];
+            foreach (string str in new[] { "N", "F", "N", "F" })
+            {
+                JToken jt = jaItems[0].DeepClone();
+                jt["LINE_TRANSFER_STORE"] = strComp + str;
+                jaItems.Add(jt);
+            }
+            jaItems.RemoveAt(0);
+
+            Assert.Equal("5", fnSave(strComp, ja.ToString(), "0")["RETURN"]);
+
+            Assert.Equal(10m, fnDec("SELECT COUNT(*) FROM STR_TRN_PROD P INNER JOIN STR_TRN T ON T.STR_TRN_UID = P.STR_TRN_UID WHERE P.COMPANY_ID = @p0 AND P.STR_TRN_SNO = T.STR_TRN_SNO AND P.DISP_SRNO = T.DISP_SRNO AND P.DISP_SRNO > 0", strComp));
         }
 
         [Fact]

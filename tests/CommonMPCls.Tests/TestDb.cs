@@ -84,7 +84,7 @@ namespace CommonMPCls.Tests
                     TRN_MODE = strMode, OPEN_STR_TRN_UID = strUid, LAST_UPD_BY = strLastBy, LAST_UPD_DTTM = strLastDttm,
                     ISSUE_DT = strDt, STOCK_POST_DT = strDt, ISSUE_STR = strStore, TRN_SNO = "1", TRN_TYPE = strBase,
                     BASE_TRN_TYPE = strBase, TRNSF_STR = strTo, BACKDATED_ENTRY = "0", NARRATION = "issue",
-                    SRC_REF_TRN_TYPE = "", SRC_REF_TRN_UID = "",
+                    SRC_REF_TRN_TYPE = (string)null, SRC_REF_TRN_UID = "",
                     ITEM_INFO = new[]
                     {
                         new { PROD_ID = "P1", UOM = "NOS", BU = "NOS", UOM_CONV_FACT = "1", ISSUE_QTY = strQty,
