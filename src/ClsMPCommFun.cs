@@ -121,7 +121,7 @@ namespace CommonMPCls
                 {
                     fnFinalMinDt = "";
                 }
-                else if (blnValidMinDt == false)
+                else if (blnValidMinDt == false && fnFinalMinDt == "")
                 {
                     fnFinalMinDt = dtMin.ToString("dd/MM/yyyy");
                 }
@@ -248,7 +248,7 @@ namespace CommonMPCls
                 {
                     fnFinalMinDt = "";
                 }
-                else if (blnValidMinDt == false)
+                else if (blnValidMinDt == false && fnFinalMinDt == "")
                 {
                     fnFinalMinDt = dtMin.ToString("dd/MM/yyyy");
                 }

@@ -68,6 +68,30 @@ namespace CommonMPCls.Tests
             Assert.Equal(strText, (string)jo["chktxt"]);
         }
 
+        /// <summary>The closed company with an issue posted on 02/11/2026 and its stock closed up to 03/11/2026.</summary>
+        private static string fnIssuedAndClosedCompany()
+        {
+            string strComp = fnClosedCompany();
+            fnScalar("INSERT INTO STR_TRN (COMPANY_ID, STR_TRN_UID, STORE_ID, RECPT_ISSUE_IND, STATUS, STOCK_POST_DT) VALUES (@p0, @p1, @p2, 'I', 5, '2026/11/02')",
+                     strComp, "I-" + strComp, strComp + "A");
+            fnScalar("INSERT INTO AASTRM0011 (COMPANY_ID, STORE_ID, E_DT) VALUES (@p0, @p1, '2026/11/03')", strComp, strComp + "A");
+            return strComp;
+        }
+
+        [Fact]
+        public void fnGetStrnTrndt_A_And_fnGetStockpostdt_A_DefaultToTheMonthClose_WhenItIsTheLatestOfThreeDates()
+        {
+            string strComp = fnIssuedAndClosedCompany();
+            Hashtable htParam = new Hashtable { { "COMPID", strComp } };
+
+            JObject joTrn = JObject.Parse(new ClsMPCommFun().fnGetStrnTrndt_A(htParam, strConn));
+            JObject joPost = JObject.Parse(new ClsMPCommFun().fnGetStockpostdt_A(htParam, strConn));
+
+            Assert.Equal("03/11/2026", (string)joTrn["TRN_DT_A"]);
+            Assert.Equal("03/11/2026", (string)joPost["STOCK_POST_DT_A"]);
+            Assert.Equal("03/11/2026", (string)joPost["STOCK_POST_DT_MIN"]);
+        }
+
         [Fact]
         public void Compute_Prize_IncTax_SplitsTheTaxOutOfThePriceLessTheLineDiscount()
         {
