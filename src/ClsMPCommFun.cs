@@ -300,8 +300,8 @@ namespace CommonMPCls
                 mSql = "SELECT DEF_DT_FORMAT FROM MST_COMPANY WHERE COMPANY_ID='" + fnSqlSafe(fnCompanyId.Trim()) + "'";
                 string fnDtFormat = objCon.Getstringvalue(mSql);
                 glbalTm = clsGMT.fnGetGMTTime(fnCompanyId.Trim(), connString, "1");
-                GMTCurDt1 = clsGMT.fnGetGMT(CommonFunction.GreenwichMeanTime.wGMT.GMT0, glbalTm.Trim(), ref Error);
-                mSql = " SELECT  CONVERT(VARCHAR,GETDATE(),111) as CURDT1  ";
+                GMTCurDt1 = clsGMT.fnGetGMT(CommonFunction.GreenwichMeanTime.wGMT.Date, glbalTm.Trim(), ref Error);
+                mSql = " SELECT " + GMTCurDt1 + " as CURDT1 ";
                 fnDepdt = objCon.Getstringvalue(mSql);
 
                 mSql = " select top 1 CONVERT(VARCHAR, stock_post_dt,111) AS dt from  str_trn where company_id='" + fnSqlSafe(fnCompanyId.Trim()) + "' and recpt_issue_ind='O' and status=5 ";
@@ -333,18 +333,18 @@ namespace CommonMPCls
                 if (fnDepdt != "")
                     dtCurr = Convert.ToDateTime(fnDepdt);
 
-                if (fnDtISO != "" && fnDtCLS != "")
+                if (fnDtISO != "" && fnDtCLS != "" && fnStockPostDt != "")
                 {
                     if (dtTrn > dtpostDt)
                     {
-                        if (fnDtMC_CtrlInd == "I")
+                        if (fnTrnInd == "I")
                         {
                             htResponse.Add("chkid", "-1");
                             htResponse.Add("chktxt", "Issue Date Should be <= Stock Post date");
                             strResJson = JsonConvert.SerializeObject(htResponse);
                             return strResJson;
                         }
-                        else if (fnDtMC_CtrlInd == "R" || fnDtMC_CtrlInd == "L")
+                        else if (fnTrnInd == "R" || fnTrnInd == "L")
                         {
                             htResponse.Add("chkid", "-1");
                             htResponse.Add("chktxt", "Receipt Date Should be <= Stock Post date");
@@ -353,7 +353,7 @@ namespace CommonMPCls
                         }
                     }
                 }
-                if (fnDtISO != "" && fnDtMC != "")
+                if (fnDtISO != "" && fnDtMC != "" && fnStockPostDt != "")
                 {
                     if (dtpostDt <= dtMC)
                     {
@@ -408,8 +408,8 @@ namespace CommonMPCls
             catch (Exception ex)
             {
                 htResponse.Clear();
-                htResponse.Add("chkid", "0");
-                htResponse.Add("chktxt", "");
+                htResponse.Add("chkid", "-1");
+                htResponse.Add("chktxt", ex.Message);
                 strResJson = JsonConvert.SerializeObject(htResponse);
                 string strErrMsg = Environment.NewLine + ex.ToString() + ex.InnerException + ex.Message + ex.Source + ex.StackTrace;
                 return strResJson;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Data;
+using System.Data.SqlClient;
 using CommonMPCls.DAL;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -90,6 +91,40 @@ namespace CommonMPCls.Tests
             Assert.Equal("03/11/2026", (string)joTrn["TRN_DT_A"]);
             Assert.Equal("03/11/2026", (string)joPost["STOCK_POST_DT_A"]);
             Assert.Equal("03/11/2026", (string)joPost["STOCK_POST_DT_MIN"]);
+        }
+
+        [Theory]
+        [InlineData("I", "2026/11/10", "05/11/2026", "-1", "Issue Date Should be <= Stock Post date")]
+        [InlineData("R", "2026/11/10", "05/11/2026", "-1", "Receipt Date Should be <= Stock Post date")]
+        [InlineData("I", "2026/11/05", "", "0", "")]
+        public void fnStrtrndt_stockpostdt_chk_a_RefusesATrnDateAfterThePostDate_ByTheTrnIndicator_AndLeavesAnEmptyPostDateUnchecked(string strTrnInd, string strTrnDt, string strPostDt, string strId, string strText)
+        {
+            string strComp = fnIssuedAndClosedCompany();
+            Hashtable htParam = new Hashtable
+            {
+                { "CompanyId", strComp }, { "Storeid", strComp + "A" }, { "TrnInd", strTrnInd }, { "TrnDt", strTrnDt },
+                { "StockPostDt", strPostDt }, { "BackDtEntry", "0" }
+            };
+
+            JObject jo = JObject.Parse(new ClsMPCommFun().fnStrtrndt_stockpostdt_chk_a(htParam, strConn));
+
+            Assert.Equal(strId, (string)jo["chkid"]);
+            Assert.Equal(strText, (string)jo["chktxt"]);
+        }
+
+        [Fact]
+        public void fnStrtrndt_stockpostdt_chk_a_ReportsFailure_WhenTheDatabaseCannotBeReached()
+        {
+            Hashtable htParam = new Hashtable
+            {
+                { "CompanyId", "C1" }, { "Storeid", "SA" }, { "TrnDt", "2026/11/05" }, { "StockPostDt", "05/11/2026" }, { "BackDtEntry", "0" }
+            };
+            string strNoServer = new SqlConnectionStringBuilder(strConn) { DataSource = "127.0.0.1,1", ConnectTimeout = 2 }.ConnectionString;
+
+            JObject jo = JObject.Parse(new ClsMPCommFun().fnStrtrndt_stockpostdt_chk_a(htParam, strNoServer));
+
+            Assert.Equal("-1", (string)jo["chkid"]);
+            Assert.NotEqual("", (string)jo["chktxt"]);
         }
 
         [Fact]
