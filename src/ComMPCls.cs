@@ -6,7 +6,6 @@ using Newtonsoft.Json;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using System.Data.Odbc;
 
 
 namespace CommonMPCls
@@ -90,7 +89,7 @@ namespace CommonMPCls
                             // recchg goes into the STOCKREVERSE parameter. The remaining strings
                             // fill RUNMODE, RUNFRDT and RUNPRODID; an empty RUNMODE is handled the
                             // same as "1".
-                            APIHt = StockPost_Trn_Update(objTrn, dr["COMPID"].ToString(), dr["STRTRNUID"].ToString(), dr["CHANGESNO"].ToString(), recchg.ToString(), stockreverse.ToString(), msgErr.ToString(), outerr.ToString());
+                            APIHt = StockPost_Trn_Update(objTrn, dr["COMPID"].ToString(), dr["STRTRNUID"].ToString(), dr["CHANGESNO"].ToString(), recchg, stockreverse, msgErr, outerr);
                             // "5" is the success code in every result table. Any other value stops
                             // the batch at this row, and rows already posted stay in the caller's
                             // transaction.
@@ -101,7 +100,7 @@ namespace CommonMPCls
                                 return htResult;
                             }
                             recchg = "0";
-                            APIHt = StockPost_Trn_Update(objTrn, dr["COMPID"].ToString(), dr["STRTRNUID"].ToString(), dr["CHANGESNO"].ToString(), recchg.ToString());
+                            APIHt = StockPost_Trn_Update(objTrn, dr["COMPID"].ToString(), dr["STRTRNUID"].ToString(), dr["CHANGESNO"].ToString(), recchg);
                             if ((APIHt["RetVal"].ToString() != "5"))
                             {
                                 htResult.Add("RetVal", "0");
@@ -112,7 +111,7 @@ namespace CommonMPCls
                         else if (Convert.ToInt16(dr["CHANGESNO"]) == 0)
                         {
                             recchg = "0";
-                            APIHt = StockPost_Trn_Update(objTrn, dr["COMPID"].ToString(), dr["STRTRNUID"].ToString(), dr["CHANGESNO"].ToString(), recchg.ToString());
+                            APIHt = StockPost_Trn_Update(objTrn, dr["COMPID"].ToString(), dr["STRTRNUID"].ToString(), dr["CHANGESNO"].ToString(), recchg);
                             if ((APIHt["RetVal"].ToString() != "5"))
                             {
                                 htResult.Add("RetVal", "0");
@@ -133,7 +132,7 @@ namespace CommonMPCls
 
 
             }
-            catch (Exception strex)
+            catch (Exception)
             {
                 // The exception detail is dropped; the caller only sees FAILURE.
                 htResult.Add("RetVal", "0");
@@ -168,7 +167,7 @@ namespace CommonMPCls
             decimal a1lrb = 0;
             decimal a1lvb = 0;
             string a1transfertype = "";
-            string a1transfertranstran = "";
+            string a1transfertran = "";
             string a1transferuid = "";
             string a1linktype = "";
             string a1linktran = "";
@@ -556,11 +555,7 @@ namespace CommonMPCls
                                     string TmpVtm1 = objTrn.GetStringVal(StrQuery).Trim();
                                     TmpVtm1 = (TmpVtm1 == "") ? "0" : (TmpVtm1);
                                     int TmpVtm2 = Convert.ToInt16(TmpVtm1) + 1;
-                                    int tmpVLength = TmpVtm1.ToString().Length;
-
-                                    string TmpVStrtr = "";
-
-                                    TmpVStrtr = "000000" + TmpVtm2;
+                                    string TmpVStrtr = "000000" + TmpVtm2;
                                     vstm1 = TmpVStrtr.Substring(TmpVStrtr.Length - 6);
 
                                 }
@@ -899,7 +894,7 @@ namespace CommonMPCls
                                             a1lrb = Convert.ToDecimal(vsc["LAND_RATE_BASE"] == DBNull.Value ? 0 : vsc["LAND_RATE_BASE"]);
                                             a1lvb = Convert.ToDecimal(vsc["LAND_VAL_BASE"] == DBNull.Value ? 0 : vsc["LAND_VAL_BASE"]);
                                             a1transfertype = vsc["TRANSFER_TYPE"].ToString().Trim();
-                                            a1transfertranstran = vsc["TRANSFER_STR_TRN_UID"].ToString().Trim();
+                                            a1transfertran = vsc["TRANSFER_STR_TRN_UID"].ToString().Trim();
                                             a1transferuid = vsc["TRANSFER_STR_PROD_UID"].ToString().Trim();
                                             a1linktype = vsc["LNK_TYPE"].ToString().Trim();
                                             a1linktran = vsc["LNK_STR_TRN_UID"].ToString().Trim();
@@ -927,7 +922,7 @@ namespace CommonMPCls
                                             a1lrb = Convert.ToDecimal(vsc1["LAND_RATE_BASE"] == DBNull.Value ? 0 : vsc1["LAND_RATE_BASE"]);
                                             a1lvb = Convert.ToDecimal(vsc1["LAND_VAL_BASE"] == DBNull.Value ? 0 : vsc1["LAND_VAL_BASE"]);
                                             a1transfertype = vsc1["TRANSFER_TYPE"].ToString().Trim();
-                                            a1transfertranstran = vsc1["TRANSFER_STR_TRN_UID"].ToString().Trim();
+                                            a1transfertran = vsc1["TRANSFER_STR_TRN_UID"].ToString().Trim();
                                             a1transferuid = vsc1["TRANSFER_STR_PROD_UID"].ToString().Trim();
                                             a1linktype = vsc1["LNK_TYPE"].ToString().Trim();
                                             a1linktran = vsc1["LNK_STR_TRN_UID"].ToString().Trim();
@@ -957,7 +952,7 @@ namespace CommonMPCls
                                     {
                                         if (vctq == 1)
                                         {
-                                            System.Collections.Generic.List<System.Data.DataRow> drList = dt.Select(String.Format("[SNO] = '{0}'", vlv)).ToList();
+                                            List<DataRow> drList = dt.Select(String.Format("[SNO] = '{0}'", vlv)).ToList();
                                             drList.ForEach(r =>
                                             {
                                                 r["STATUS_IND"] = "5";
@@ -968,7 +963,7 @@ namespace CommonMPCls
                                         }
                                         else if (vctq == 2)
                                         {
-                                            System.Collections.Generic.List<System.Data.DataRow> drList = dtSTR_TRN_STOCK.Select(String.Format("[SNO] = '{0}'", vlv)).ToList();
+                                            List<DataRow> drList = dtSTR_TRN_STOCK.Select(String.Format("[SNO] = '{0}'", vlv)).ToList();
                                             drList.ForEach(r =>
                                             {
                                                 r["STATUS_IND"] = "5";
@@ -1081,11 +1076,11 @@ namespace CommonMPCls
 
 
                                     ///////***** SEPERATE CODING FOR BRANCH SEND TYPE TRANSACTION*******/
-                                    if ((a1recissueind == "Q") || ((a1recissueind == "R") && (a1transfertranstran != "")) || (a1recissueind == "O"))
+                                    if ((a1recissueind == "Q") || ((a1recissueind == "R") && (a1transfertran != "")) || (a1recissueind == "O"))
                                     {
 
                                         ////*** FOR THE TRANSFER TYPE R GET THE PRICE OF THE RELATED ISSUE TRANSACTION***/
-                                        if ((a1recissueind == "R") && (a1transfertranstran != ""))
+                                        if ((a1recissueind == "R") && (a1transfertran != ""))
                                         {
                                             // A transfer receipt takes its rate and value from the
                                             // matching issue line, so both sides of the transfer
@@ -1169,8 +1164,8 @@ namespace CommonMPCls
                                             // a posting into a reversal. Example: 4 units at
                                             // conversion 12 add 48 to the balance, or remove 48
                                             // when reversing.
-                                            vvstockqty = vvstockqty + (a1quantsle * a1uomconvbase * (decimal)vscqty);
-                                            vvstockvalue = vvstockvalue + (a1lvb * (decimal)vscqty);
+                                            vvstockqty = vvstockqty + (a1quantsle * a1uomconvbase * vscqty);
+                                            vvstockvalue = vvstockvalue + (a1lvb * vscqty);
 
                                             // The average is recomputed only while the quantity is
                                             // positive. At zero or below, the previous average is
@@ -1284,8 +1279,8 @@ namespace CommonMPCls
                                                     a1lrb = vvstockvalue / a1quantsle;
                                                 }
                                             }
-                                            vvstockqty = vvstockqty - (a1quantsle * a1uomconvbase *(decimal)vscqty);
-                                            vvstockvalue = vvstockvalue - (a1lvb * (decimal)vscqty);
+                                            vvstockqty = vvstockqty - (a1quantsle * a1uomconvbase *vscqty);
+                                            vvstockvalue = vvstockvalue - (a1lvb * vscqty);
 
                                             if (vvstockqty > 0)
                                             {
@@ -1299,7 +1294,7 @@ namespace CommonMPCls
                                     // line. NU = 1 marks it for the database update.
                                     if (vctq == 1)
                                     {
-                                        System.Collections.Generic.List<System.Data.DataRow> drList = dt.Select(String.Format("[SNO] = '{0}'", a1ctr)).ToList();
+                                        List<DataRow> drList = dt.Select(String.Format("[SNO] = '{0}'", a1ctr)).ToList();
                                         drList.ForEach(r =>
                                         {
                                             r["STATUS_IND"] = "5";
@@ -1316,7 +1311,7 @@ namespace CommonMPCls
                                     // time stay as they were.
                                     if (vctq == 2)
                                     {
-                                        System.Collections.Generic.List<System.Data.DataRow> drList = dtSTR_TRN_STOCK.Select(String.Format("[SNO] = '{0}'", vv)).ToList();
+                                        List<DataRow> drList = dtSTR_TRN_STOCK.Select(String.Format("[SNO] = '{0}'", vv)).ToList();
                                         drList.ForEach(r =>
                                         {
                                             r["STATUS_IND"] = "5";
@@ -1353,7 +1348,7 @@ namespace CommonMPCls
                                         if (drDr.Length >0)
                                         {
                                             vvstockissueprod = drDr[0]["SNO"].ToString();
-                                            System.Collections.Generic.List<System.Data.DataRow> drList = dtSTR_PROD_STOCK.Select(String.Format("[SNO] = '{0}'", vvstockissueprod)).ToList();
+                                            List<DataRow> drList = dtSTR_PROD_STOCK.Select(String.Format("[SNO] = '{0}'", vvstockissueprod)).ToList();
                                             drList.ForEach(r =>
                                             {
                                                 r["SQTY"] = vvstockqty;
@@ -1599,7 +1594,7 @@ namespace CommonMPCls
                 return htResult;
 
             }
-            catch (Exception err)
+            catch (Exception)
             {
                 htResult.Add("RetVal", "0");
                 htResult.Add("MSG", "");
@@ -1688,7 +1683,7 @@ namespace CommonMPCls
 
                 }
             }
-            catch (Exception strex)
+            catch (Exception)
             {
                 htResult.Add("RetVal", "0");
                 htResult.Add("MSG", "Update id is not valid");
@@ -1707,14 +1702,12 @@ namespace CommonMPCls
             decimal vvstkqty;
             decimal vfval;
             decimal vtqty;
-            decimal vcrat;
             Hashtable htResult = new Hashtable();
             try
             {
                 vvstkqty = STK_QTY;
                 vfval = 0;
                 vtqty = 0;
-                vcrat = 0;
                 // The sign is dropped, so reversals are priced on the same quantity as postings.
                 if (vvstkqty <= 0)
                 {
@@ -1801,7 +1794,7 @@ namespace CommonMPCls
 
 
             }
-            catch (Exception ex2)
+            catch (Exception)
             {
                 htResult.Add("RateAmt", 0);
                 htResult.Add("RetVal", "0");
@@ -1900,13 +1893,13 @@ namespace CommonMPCls
                             // below get 2.
                             drnew["taxtyind"] = 1;
                             drnew["taxper"] = tsdtEx.Rows[0]["tax_per"].ToString().Trim();
-                            DataRow[] tsdtEx8 = dt.Select("t_ind='" + tsdtEx.Rows[0]["tax_comp_ind"].ToString().Trim() + "'") ;
-                            if (tsdtEx8.Length >0)
+                            DataRow[] tsdtComp = dt.Select("t_ind='" + tsdtEx.Rows[0]["tax_comp_ind"].ToString().Trim() + "'") ;
+                            if (tsdtComp.Length >0)
                             {
                                 // Columns 0 and 2 of po_tax are compute_seq_no and tax_id, from
                                 // the select above.
-                                drnew["seqno"] = tsdtEx8[0][0];
-                                drnew["taxid"] = tsdtEx8[0][2];
+                                drnew["seqno"] = tsdtComp[0][0];
+                                drnew["taxid"] = tsdtComp[0][2];
                             }
                             vgobjtax.Rows.Add(drnew);
                         }
@@ -1926,11 +1919,11 @@ namespace CommonMPCls
                                 drnew["taxcode"] = (tsdtC.Rows[ctrc]["parent_tax_cc_id"].ToString().Trim() !="") ? tsdtC.Rows[ctrc]["parent_tax_cc_id"].ToString().Trim() :"0";
                                 drnew["taxtyind"] = 1;
                                 drnew["taxper"] = tsdtC.Rows[ctrc]["tax_per"].ToString().Trim();
-                                DataRow[] tsdtEx9 = dt.Select("t_ind='" + tsdtC.Rows[ctrc]["tax_comp_ind"].ToString().Trim() + "'");
-                                if (tsdtEx9.Length>0)
+                                DataRow[] tsdtComp = dt.Select("t_ind='" + tsdtC.Rows[ctrc]["tax_comp_ind"].ToString().Trim() + "'");
+                                if (tsdtComp.Length>0)
                                 {
-                                    drnew["seqno"] = tsdtEx9[0][0];
-                                    drnew["taxid"] = tsdtEx9[0][2];
+                                    drnew["seqno"] = tsdtComp[0][0];
+                                    drnew["taxid"] = tsdtComp[0][2];
                                 }
                                 vgobjtax.Rows.Add(drnew);
                             }
@@ -1953,19 +1946,19 @@ namespace CommonMPCls
                     {
                         for (int ctr = 0;  vgobjotax.Length > ctr; ctr++)
                         {
-                            DataRow[] tsdtEx10 = dt.Select("tax_id='" + vgobjotax[ctr].Trim() + "'");
-                            if (tsdtEx10.Length >0)
+                            DataRow[] tsdtOther = dt.Select("tax_id='" + vgobjotax[ctr].Trim() + "'");
+                            if (tsdtOther.Length >0)
                             {
-                                int dIndVal = tsdtEx10[0][1].ToString().Trim() == "" ? 0 : Convert.ToInt32(tsdtEx10[0][1]);
-                                if (dIndVal == 1)
+                                int inclInPrice = tsdtOther[0][1].ToString().Trim() == "" ? 0 : Convert.ToInt32(tsdtOther[0][1]);
+                                if (inclInPrice == 1)
                                 {
                                     drnew = vgobjtax.NewRow();
                                     vctr = vctr + 1;
                                     drnew["sno"] = vctr;
-                                    drnew["taxid"] = tsdtEx10[0][2];
-                                    drnew["taxper"] = tsdtEx10[0][3];
+                                    drnew["taxid"] = tsdtOther[0][2];
+                                    drnew["taxper"] = tsdtOther[0][3];
                                     drnew["taxtyind"] = 2;
-                                    drnew["seqno"] = tsdtEx10[0][0];
+                                    drnew["seqno"] = tsdtOther[0][0];
                                     vgobjtax.Rows.Add(drnew);
                                 }
                             }
@@ -2023,10 +2016,10 @@ namespace CommonMPCls
                             Double dind = tsdtTarget[0][4].ToString().Trim() == "" ? 0 : Convert.ToDouble(tsdtTarget[0][5]);
                             if (!(dind >= 1) || !(dind <= 16))
                             {
-                                decimal taxGtot = tsdtTarget[0][3].ToString().Trim() == "" ? Convert.ToDecimal(0) :   Convert.ToDecimal(tsdtTarget[0][3]);           
+                                decimal taxGtot = tsdtTarget[0][3].ToString().Trim() == "" ? 0 : Convert.ToDecimal(tsdtTarget[0][3]);           
                                 // A tax on another tax adds a percentage of that tax. Example: 10%
                                 // of a 5% tax adds 0.5 to the inclusive total.
-                                gtot =  gtotNew * taxGtot / Convert.ToDecimal(100);
+                                gtot =  gtotNew * taxGtot / 100;
                                 
                                 inc_total = inc_total + gtot;
                                 vgobjtax.Rows[ctr]["pricetaxper"] = gtot;
@@ -2050,7 +2043,7 @@ namespace CommonMPCls
 
                                 String TaxVal = objCon.Getstringvalue(StrQuery);
 
-                                gtot = (gtotNew) * Convert.ToDecimal(TaxVal.ToString()) / Convert.ToDecimal(100);
+                                gtot = gtotNew * Convert.ToDecimal(TaxVal) / 100;
                                 inc_total = inc_total + gtot;
                                 vgobjtax.Rows[ctr]["pricetaxper"] = gtot;
                             }
@@ -2077,7 +2070,7 @@ namespace CommonMPCls
                         DataRow[] tsNeg = dt.Select("tax_id='" + tsTax.Rows[ctr1]["target_tax_id"].ToString() + "'");
                         if (tsNeg.Length >0)
                         {
-                            int tmpVal = tsNeg[0][5].ToString().Trim() == "" ? Convert.ToInt32(0) : Convert.ToInt32(tsNeg[0][5]);
+                            int tmpVal = tsNeg[0][5].ToString().Trim() == "" ? 0 : Convert.ToInt32(tsNeg[0][5]);
                             // A target whose disc_ind (column 5) is 1 is subtracted from the base
                             // instead of added.
                             if (tmpVal == 1)
@@ -2097,13 +2090,13 @@ namespace CommonMPCls
                     // Example: targets BAS 1000 and LD 100 with disc_ind 1 give a base of 900.
                     // With an inclusive total of 12.5 and a tax of 12.5%, the tax is 900 / 112.5 *
                     // 12.5 = 100 and the taxable amount is 800.
-                    vgobjtax.Rows[ctr]["tax_amt"] = (final_taamt / (Convert.ToDecimal(100) + inc_total)) * tax_per;                     
-                    vgobjtax.Rows[ctr]["taxable_amt"] = (final_taamt / (Convert.ToDecimal(100) + inc_total)) * Convert.ToDecimal(100);
+                    vgobjtax.Rows[ctr]["tax_amt"] = (final_taamt / (100 + inc_total)) * tax_per;                     
+                    vgobjtax.Rows[ctr]["taxable_amt"] = (final_taamt / (100 + inc_total)) * 100;
 
 
                     drnew1 = vgobjamt.NewRow();  
                     drnew1["ttid"] = vgobjtax.Rows[ctr]["taxid"].ToString().Trim();
-                    drnew1["amt"] = (final_taamt * tax_per / Convert.ToDecimal(100)).ToString();
+                    drnew1["amt"] = (final_taamt * tax_per / 100).ToString();
                     vgobjamt.Rows.Add(drnew1);                 
                 }
 
@@ -2113,7 +2106,7 @@ namespace CommonMPCls
                 return htResult;
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 htResult.Add("trs1", "");
                 htResult.Add("tot_incl_per", "");
