@@ -19,7 +19,6 @@ namespace CommonMPCls
         private string strResJson = string.Empty;
         private String StrQuery = "";
         private DBConTrn objTrn = new DBConTrn();
-        private DBCon objCon;
 
         private string glbalTm = string.Empty;
         private string Error = "";
@@ -28,8 +27,6 @@ namespace CommonMPCls
         private string GMTCurTmHHMM = "";
         private string GMTCurTmHHMMSS = "";
         private string GMTCurDtTm = "";
-        private string GMTCurDateTime = "";
-        private string GMTCurDtTm1 = "";
 
         private string compId = "";
         private string UserId = "";
@@ -157,26 +154,25 @@ namespace CommonMPCls
                     iDispSrno_to = 0;
                     oItem_Info = new List<ITEM_INFO>();
 
-                    sTrnMode = (obj.TRN_MODE == null ? "" : obj.TRN_MODE.ToString().Trim());
-                    sStrId = (obj.ISSUE_STR == null ? "" : obj.ISSUE_STR.ToString().Trim());
-                    sBaseTrnType = (obj.BASE_TRN_TYPE == null ? "" : obj.BASE_TRN_TYPE.ToString().Trim());
-                    sTrnType = (obj.TRN_TYPE == null ? "" : obj.TRN_TYPE.ToString().Trim());
-                    sTrnsfToStrId = (obj.TRNSF_STR == null ? "" : obj.TRNSF_STR.ToString().Trim());
+                    sTrnMode = (obj.TRN_MODE == null ? "" : obj.TRN_MODE.Trim());
+                    sStrId = (obj.ISSUE_STR == null ? "" : obj.ISSUE_STR.Trim());
+                    sBaseTrnType = (obj.BASE_TRN_TYPE == null ? "" : obj.BASE_TRN_TYPE.Trim());
+                    sTrnType = (obj.TRN_TYPE == null ? "" : obj.TRN_TYPE.Trim());
+                    sTrnsfToStrId = (obj.TRNSF_STR == null ? "" : obj.TRNSF_STR.Trim());
                     if (sTrnsfToStrId != "" && sBaseTrnType == "I2")
                     {
                         sHlcc = "H";
                         HOStock = true;
                     }
-                    sTrnSfType = (obj.TRNSF_TYPE == null ? "" : obj.TRNSF_TYPE.ToString().Trim());
-                    sTrnSfCompId = (obj.TRNSF_COMPANY == null ? "" : obj.TRNSF_COMPANY.ToString().Trim());
-                    sTrnSfUnit = (obj.TRNSF_UNIT == null ? "" : obj.TRNSF_UNIT.ToString().Trim());
-                    sTrnSfUnit = (obj.TRNSF_UNIT == null ? "" : obj.TRNSF_UNIT.ToString().Trim());
-                    sLastUpdDttm = (obj.LAST_UPD_DTTM == null ? "" : obj.LAST_UPD_DTTM.ToString().Trim());
-                    sLastUpdBy = (obj.LAST_UPD_BY == null ? "" : obj.LAST_UPD_BY.ToString().Trim());
-                    sLastStatus = (obj.LAST_STATUS == null ? "" : obj.LAST_STATUS.ToString().Trim());
-                    sTrnSno = (obj.TRN_SNO == null ? "" : obj.TRN_SNO.ToString().Trim());
-                    sSrcRefTrnType = (obj.SRC_REF_TRN_TYPE == null ? "" : obj.SRC_REF_TRN_TYPE.ToString().Trim());
-                    sSrcRefTrnUid = (obj.SRC_REF_TRN_UID == null ? "" : obj.SRC_REF_TRN_UID.ToString().Trim());
+                    sTrnSfType = (obj.TRNSF_TYPE == null ? "" : obj.TRNSF_TYPE.Trim());
+                    sTrnSfCompId = (obj.TRNSF_COMPANY == null ? "" : obj.TRNSF_COMPANY.Trim());
+                    sTrnSfUnit = (obj.TRNSF_UNIT == null ? "" : obj.TRNSF_UNIT.Trim());
+                    sLastUpdDttm = (obj.LAST_UPD_DTTM == null ? "" : obj.LAST_UPD_DTTM.Trim());
+                    sLastUpdBy = (obj.LAST_UPD_BY == null ? "" : obj.LAST_UPD_BY.Trim());
+                    sLastStatus = (obj.LAST_STATUS == null ? "" : obj.LAST_STATUS.Trim());
+                    sTrnSno = (obj.TRN_SNO == null ? "" : obj.TRN_SNO.Trim());
+                    sSrcRefTrnType = (obj.SRC_REF_TRN_TYPE == null ? "" : obj.SRC_REF_TRN_TYPE.Trim());
+                    sSrcRefTrnUid = (obj.SRC_REF_TRN_UID == null ? "" : obj.SRC_REF_TRN_UID.Trim());
                     if (obj.ITEM_INFO != null)
                     {
                         oItem_Info = obj.ITEM_INFO;
@@ -184,8 +180,8 @@ namespace CommonMPCls
                     String sLineTransfStr = "", sMRProdUid = "";
                     if (oItem_Info.Count > 0)
                     {
-                        sLineTransfStr = (HOStock == true ? "" : (oItem_Info[0].LINE_TRANSFER_STORE == null ? "" : oItem_Info[0].LINE_TRANSFER_STORE.ToString().Trim()));
-                        sMRProdUid = (oItem_Info[0].MR_PROD_UID == null ? "" : oItem_Info[0].MR_PROD_UID.ToString().Trim());
+                        sLineTransfStr = (HOStock == true ? "" : (oItem_Info[0].LINE_TRANSFER_STORE == null ? "" : oItem_Info[0].LINE_TRANSFER_STORE.Trim()));
+                        sMRProdUid = (oItem_Info[0].MR_PROD_UID == null ? "" : oItem_Info[0].MR_PROD_UID.Trim());
                         if (sBaseTrnType == "I2" && sLineTransfStr != "") sHlcc = "L";
                         if (sMRProdUid != "") sCreateFromInd = "6";
                     }
@@ -221,7 +217,7 @@ namespace CommonMPCls
                     }
                     else if (sTrnMode == "OPEN")
                     {
-                        sOpenStrTrnUid = obj.OPEN_STR_TRN_UID.ToString().Trim();
+                        sOpenStrTrnUid = obj.OPEN_STR_TRN_UID.Trim();
                         //GET DOC NO
                         StrQuery = " SELECT STR_TRN_SNO,DISP_SRNO,UPDATE_DT,STATUS,CREATE_FROM_IND FROM STR_TRN WHERE COMPANY_ID='" + fnSqlText(sCompId) + "' AND STR_TRN_UID='" + fnSqlText(sOpenStrTrnUid) + "'";
                         DataTable dtDocNo = objTrn.GetDataTable(StrQuery);
@@ -238,7 +234,7 @@ namespace CommonMPCls
                             objTrn.cmd.Parameters.Add("@retval", SqlDbType.TinyInt).Direction = ParameterDirection.Output;
                             objTrn.cmd.Parameters.Add("@retstr", SqlDbType.VarChar, 300).Direction = ParameterDirection.Output;
                             objTrn.cmd.CommandText = "DBO.STR_PROC_COPY_PREV_TRN";
-                            RetVal1 = Convert.ToString(objTrn.cmd.ExecuteNonQuery());
+                            objTrn.cmd.ExecuteNonQuery();
                             RetVal1 = objTrn.cmd.Parameters["@retval"].Value.ToString().Trim();
                             objTrn.cmd.CommandType = CommandType.Text;
 
@@ -304,10 +300,10 @@ namespace CommonMPCls
 
                     if (Post_Stock_Ledger == "1") sStatusInd = null; else if (Post_Stock_Ledger == "0") sStatusInd = "1";
                     Double dUOMConVFact = 1;
-                    string sIssueDt = obj.ISSUE_DT.ToString().Trim();
-                    string sNarration = (obj.NARRATION == null ? "" : obj.NARRATION.ToString().Trim());
-                    String SPostDt = (obj.STOCK_POST_DT == null ? "" : obj.STOCK_POST_DT.ToString().Trim());
-                    String BackDatedEntry = (obj.BACKDATED_ENTRY == null ? "" : obj.BACKDATED_ENTRY.ToString().Trim());
+                    string sIssueDt = obj.ISSUE_DT.Trim();
+                    string sNarration = (obj.NARRATION == null ? "" : obj.NARRATION.Trim());
+                    String SPostDt = (obj.STOCK_POST_DT == null ? "" : obj.STOCK_POST_DT.Trim());
+                    String BackDatedEntry = (obj.BACKDATED_ENTRY == null ? "" : obj.BACKDATED_ENTRY.Trim());
                     sNarration = fnSqlInjectRet(sNarration);
                     Int64 iTotItem = 0, iTotTransIItem = 0, iTotTransrecptItem = 0;
                     iDisp_SrNo = iDispSrno;
@@ -316,7 +312,7 @@ namespace CommonMPCls
                     if (sTrnMode == "NEW")
                     {
                         htStrTrn.Add("COMPANY_ID", sCompId);
-                        strTrnuid = iTrnSno.ToString().Trim() + '-' + 'I' + '-' + sStrId.ToString().Trim() + '-' + sCompId.ToString().Trim();
+                        strTrnuid = iTrnSno.ToString().Trim() + '-' + 'I' + '-' + sStrId.Trim() + '-' + sCompId.Trim();
                         htStrTrn.Add("STR_TRN_UID", strTrnuid);
                         htStrTrn.Add("DISP_SRNO", iDispSrno);
                         htStrTrn.Add("STORE_ID", sStrId);
@@ -371,7 +367,7 @@ namespace CommonMPCls
                     else
                     {
                         StrQuery = Util.Update_Data("STR_TRN", htStrTrn, "COMPANY_ID = '"
-                      + fnSqlText(sCompId.ToString().Trim()) + "' AND STR_TRN_UID = '" + fnSqlText(sOpenStrTrnUid) + "'");
+                      + fnSqlText(sCompId.Trim()) + "' AND STR_TRN_UID = '" + fnSqlText(sOpenStrTrnUid) + "'");
                     }
 
                     strResJson = objTrn.ExecuteQry(StrQuery);
@@ -424,12 +420,12 @@ namespace CommonMPCls
                             iQty_frm1 = 0;
 
                             sCreateFromIndUpt = sCreateFromInd;
-                            string sProdId = (obj1.PROD_ID == null ? "" : obj1.PROD_ID.ToString().Trim());
-                            string sUOM = (obj1.UOM == null ? "" : obj1.UOM.ToString().Trim());
-                            string BU = (obj1.BU == null ? "" : obj1.BU.ToString().Trim());
-                            string sUOMConVFact = (obj1.UOM_CONV_FACT == null ? "" : obj1.UOM_CONV_FACT.ToString().Trim());
-                            string sIssueQty = (obj1.ISSUE_QTY == null ? "" : obj1.ISSUE_QTY.ToString().Trim());
-                            string sDeInd = (obj1.DE_IND == null ? "" : obj1.DE_IND.ToString().Trim());
+                            string sProdId = (obj1.PROD_ID == null ? "" : obj1.PROD_ID.Trim());
+                            string sUOM = (obj1.UOM == null ? "" : obj1.UOM.Trim());
+                            string BU = (obj1.BU == null ? "" : obj1.BU.Trim());
+                            string sUOMConVFact = (obj1.UOM_CONV_FACT == null ? "" : obj1.UOM_CONV_FACT.Trim());
+                            string sIssueQty = (obj1.ISSUE_QTY == null ? "" : obj1.ISSUE_QTY.Trim());
+                            string sDeInd = (obj1.DE_IND == null ? "" : obj1.DE_IND.Trim());
                             iProdSno = iProdSno + 1;
                             iRProdsno = iProdSno;
                             #region Trn Current Doc Save
@@ -458,7 +454,7 @@ namespace CommonMPCls
                             htStrTrnProd.Add("DISP_SRNO", iDispSrno);
                             htStrTrnProd.Add("CREATE_FROM_IND", sCreateFromIndUpt);
                             htStrTrnProd.Add("BASE_STR_TRN_TY_ID", sBaseTrnType);
-                            TrnStrProdUId = (iTrnSno.ToString().Trim() + '-' + iRProdsno.ToString().Trim()) + '-' + 'I' + '-' + sStrId.ToString().Trim() + '-' + sCompId.ToString().Trim();
+                            TrnStrProdUId = (iTrnSno.ToString().Trim() + '-' + iRProdsno.ToString().Trim()) + '-' + 'I' + '-' + sStrId.Trim() + '-' + sCompId.Trim();
                             htStrTrnProd.Add("STR_TRN_UID", strTrnuid);
                             htStrTrnProd.Add("STR_PROD_UID", TrnStrProdUId);
                             htStrTrnProd.Add("LNKSEQNO", "1");
@@ -468,8 +464,8 @@ namespace CommonMPCls
                             }
                             if (sCreateFromInd == "6")
                             {
-                                sMRProdUid = (obj1.MR_PROD_UID == null ? "" : obj1.MR_PROD_UID.ToString().Trim());
-                                string sMRTrnUId = (obj1.MR_TRN_UID == null ? "" : obj1.MR_TRN_UID.ToString().Trim());
+                                sMRProdUid = (obj1.MR_PROD_UID == null ? "" : obj1.MR_PROD_UID.Trim());
+                                string sMRTrnUId = (obj1.MR_TRN_UID == null ? "" : obj1.MR_TRN_UID.Trim());
                                 htStrTrnProd.Add("MR_PROD_UID", (sMRProdUid == "" ? null : sMRProdUid));
                                 htStrTrnProd.Add("MR_TRN_UID", (sMRTrnUId == "" ? null : sMRTrnUId));
                             }
@@ -487,7 +483,7 @@ namespace CommonMPCls
                             Int32 iDOIProdsno = 0;
                             if (sTrnsfTypeChk == "1")
                             {
-                                if (sHlcc == "H") sTrnSfStrId = sTrnsfToStrId; else sTrnSfStrId = obj1.LINE_TRANSFER_STORE.ToString().Trim();
+                                if (sHlcc == "H") sTrnSfStrId = sTrnsfToStrId; else sTrnSfStrId = obj1.LINE_TRANSFER_STORE.Trim();
                                 DataRow[] drDupsTrn = dtCopy.Select("storeid = '" + fnSqlText(sTrnSfStrId) + "'");
                                 if (drDupsTrn == null || drDupsTrn.Length == 0)
                                 {
@@ -587,7 +583,7 @@ namespace CommonMPCls
                                     htStrTrn1.Add("#C_DT", GMTCurDtTm);
                                     htStrTrn1.Add("TRN_GS_CAT", sBASIS);
                                     htStrTrn1.Add("CREATE_FROM_IND", sRecptCreateFromInd);
-                                    TrnFromUId = iTrnSno_to.ToString().Trim() + '-' + 'R' + '-' + sTrnSfStrId.ToString().Trim() + '-' + sCompId.ToString().Trim();
+                                    TrnFromUId = iTrnSno_to.ToString().Trim() + '-' + 'R' + '-' + sTrnSfStrId.Trim() + '-' + sCompId.Trim();
                                     htStrTrn1.Add("STR_TRN_UID", TrnFromUId);
                                     htStrTrn1.Add("DISP_SRNO", iDispSrno_to);
                                     htStrTrn1.Add("BASE_STR_TRN_TY_ID", sBaseTrnTypeRecpt);
@@ -656,7 +652,7 @@ namespace CommonMPCls
                                 htStrTrnProd1.Add("DE_IND", (sDeInd == "" ? null : sDeInd));
                                 htStrTrnProd1.Add("DISP_SRNO", iDispSrno_to);
                                 htStrTrnProd1.Add("CREATE_FROM_IND", sRecptProdCreateFromInd);
-                                string TrnFromProdUId = iTrnSno_to.ToString().Trim() + '-' + iDOIProdsno.ToString().Trim() + '-' + 'R' + '-' + sTrnSfStrId.ToString().Trim() + '-' + sCompId.ToString().Trim();
+                                string TrnFromProdUId = iTrnSno_to.ToString().Trim() + '-' + iDOIProdsno.ToString().Trim() + '-' + 'R' + '-' + sTrnSfStrId.Trim() + '-' + sCompId.Trim();
                                 htStrTrnProd1.Add("STR_TRN_UID", TrnFromUId);
                                 htStrTrnProd1.Add("STR_PROD_UID", TrnFromProdUId);
                                 htStrTrnProd1.Add("BASE_STR_TRN_TY_ID", sBaseTrnTypeRecpt);
@@ -689,7 +685,7 @@ namespace CommonMPCls
                                 htStrTrnProd2.Add("TRANSFER_PROD_SNO", iDOIProdsno);
 
                                 StrQuery = Util.Update_Data("STR_TRN_PROD", htStrTrnProd2, "COMPANY_ID = '"
-                                                             + fnSqlText(sCompId.ToString().Trim()) + "' AND STR_TRN_UID = '" + fnSqlText(strTrnuid) + "'"
+                                                             + fnSqlText(sCompId.Trim()) + "' AND STR_TRN_UID = '" + fnSqlText(strTrnuid) + "'"
                                                              + " AND STR_PROD_UID = '" + fnSqlText(TrnStrProdUId) + "'");
                                 strResJson = objTrn.ExecuteQry(StrQuery);
                                 if (strResJson != "1")
@@ -747,7 +743,7 @@ namespace CommonMPCls
                                         htStrTrnStock.Add("#C_DT", GMTCurDtTm);
                                         htStrTrnStock.Add("TRN_GS_CAT", sBASIS);
                                         htStrTrnStock.Add("CREATE_FROM_IND", sStockCreateFromInd);
-                                        TrnStockUId = iTrnSno1.ToString().Trim() + '-' + 'I' + '-' + sTrnSfStrId.ToString().Trim() + '-' + sCompId.ToString().Trim();
+                                        TrnStockUId = iTrnSno1.ToString().Trim() + '-' + 'I' + '-' + sTrnSfStrId.Trim() + '-' + sCompId.Trim();
                                         drDupsTrn1[0]["DistrTrnuid"] = TrnStockUId;
                                         htStrTrnStock.Add("STR_TRN_UID", TrnStockUId);
                                         htStrTrnStock.Add("DISP_SRNO", iDispSrno1);
@@ -816,7 +812,7 @@ namespace CommonMPCls
                                     htStrTrnProd3.Add("DISP_SRNO", iDispSrno1);
                                     htStrTrnProd3.Add("CREATE_FROM_IND", sStockProdCreateFromInd);
                                     htStrTrnProd3.Add("STR_TRN_UID", TrnStockUId);
-                                    htStrTrnProd3.Add("STR_PROD_UID", (iTrnSno1.ToString().Trim() + '-' + iDIProdsno.ToString().Trim() + '-' + 'I' + '-' + sTrnSfStrId.ToString().Trim() + '-' + sCompId.ToString().Trim()));
+                                    htStrTrnProd3.Add("STR_PROD_UID", (iTrnSno1.ToString().Trim() + '-' + iDIProdsno.ToString().Trim() + '-' + 'I' + '-' + sTrnSfStrId.Trim() + '-' + sCompId.Trim()));
                                     htStrTrnProd3.Add("BASE_STR_TRN_TY_ID", sBaseTrnTypeStock);
                                     htStrTrnProd3.Add("TRANSFER_TYPE", sRecptRef_No);
                                     htStrTrnProd3.Add("TRANSFER_STORE_ID", sStrId);
@@ -1043,7 +1039,7 @@ namespace CommonMPCls
         public class TRN_INFO
         {
             private string sTrnMode;
-            private string sOSD;
+            private string sStockPostDt;
             private string sIssueDt;
             private string sIssueStr;
             private string sTrnSno;
@@ -1071,8 +1067,8 @@ namespace CommonMPCls
 
             public string STOCK_POST_DT
             {
-                get { return sOSD; }
-                set { sOSD = value; }
+                get { return sStockPostDt; }
+                set { sStockPostDt = value; }
             }
 
             public string ISSUE_DT
