@@ -19,7 +19,6 @@ namespace CommonMPCls
         private string mSql = "";
         private string Error = "";
         string GMTCurDt1 = "";
-        Hashtable htMRReqRes = new Hashtable();
         string glbalTm = string.Empty;
         #endregion
         public string fnGetStrnTrndt_A(Hashtable Param, string connString)
@@ -30,12 +29,12 @@ namespace CommonMPCls
             string fnGsCat = Param["GsCat"] != null ? Param["GsCat"].ToString().Trim() : "";
             string fnStoreid = Param["Storeid"] != null ? Param["Storeid"].ToString().Trim() : "";
             string fnTrnInd = Param["TrnInd"] != null ? Param["TrnInd"].ToString().Trim() : "";
-            DateTime dt;
-            dt = Convert.ToDateTime(null);
-            DateTime dt_iso;
-            dt_iso = Convert.ToDateTime(null);
-            DateTime dt_issue;
-            dt_issue = Convert.ToDateTime(null);
+            DateTime dtISO;
+            dtISO = Convert.ToDateTime(null);
+            DateTime dtCLS;
+            dtCLS = Convert.ToDateTime(null);
+            DateTime dtMC;
+            dtMC = Convert.ToDateTime(null);
             bool blnValidMinDt = true;
             string fnDepdt = "";
             try
@@ -56,64 +55,64 @@ namespace CommonMPCls
                 string fnDT_MC_CtrlInd = objCon.Getstringvalue(mSql);
 
                 if (fnDT != "")
-                    dt = Convert.ToDateTime(fnDT);
+                    dtISO = Convert.ToDateTime(fnDT);
                 if (fnDT_CL != "")
-                    dt_iso = Convert.ToDateTime(fnDT_CL);
+                    dtCLS = Convert.ToDateTime(fnDT_CL);
                 if (fnDT_MC != "")
-                    dt_issue = Convert.ToDateTime(fnDT_MC);
+                    dtMC = Convert.ToDateTime(fnDT_MC);
 
                 DateTime dtMin = Convert.ToDateTime(null);
                 string fnFinalMinDt = "";
                 if (fnDT != "" && fnDT_CL != "" && fnDT_MC != "")
                 {
-                    if (dt > dt_iso)
-                        dtMin = dt;
+                    if (dtISO > dtCLS)
+                        dtMin = dtISO;
                     else
-                        dtMin = dt_iso;
-                    if (dtMin > dt_issue)
+                        dtMin = dtCLS;
+                    if (dtMin > dtMC)
                         fnFinalMinDt = dtMin.ToString("dd/MM/yyyy");
                     else
-                        fnFinalMinDt = dt_issue.ToString("dd/MM/yyyy");
+                        fnFinalMinDt = dtMC.ToString("dd/MM/yyyy");
 
                     blnValidMinDt = false;
                 }
                 else if (fnDT != "" && fnDT_CL != "")
                 {
-                    if (dt > dt_iso)
-                        dtMin = dt;
+                    if (dtISO > dtCLS)
+                        dtMin = dtISO;
                     else
-                        dtMin = dt_iso;
+                        dtMin = dtCLS;
                     blnValidMinDt = false;
                 }
                 else if (fnDT_CL != "" && fnDT_MC != "")
                 {
-                    if (dt_issue > dt_iso)
-                        dtMin = dt_issue;
+                    if (dtMC > dtCLS)
+                        dtMin = dtMC;
                     else
-                        dtMin = dt_iso;
+                        dtMin = dtCLS;
                     blnValidMinDt = false;
                 }
                 else if (fnDT != "" && fnDT_MC != "")
                 {
-                    if (dt_issue > dt)
-                        dtMin = dt_issue;
+                    if (dtMC > dtISO)
+                        dtMin = dtMC;
                     else
-                        dtMin = dt;
+                        dtMin = dtISO;
                     blnValidMinDt = false;
                 }
                 else if (fnDT != "")
                 {
-                    dtMin = dt;
+                    dtMin = dtISO;
                     blnValidMinDt = false;
                 }
                 else if (fnDT_CL != "")
                 {
-                    dtMin = dt_iso;
+                    dtMin = dtCLS;
                     blnValidMinDt = false;
                 }
                 else if (fnDT_MC != "")
                 {
-                    dtMin = dt_issue;
+                    dtMin = dtMC;
                     blnValidMinDt = false;
                 }
 
@@ -158,12 +157,12 @@ namespace CommonMPCls
             string fnstock_post_dt_min = Param["stock_post_dt_min"] != null ? Param["stock_post_dt_min"].ToString().Trim() : "";
             /*for min dt cal*/
             bool blnValidMinDt = true;
-            DateTime dt;
-            dt = Convert.ToDateTime(null);
-            DateTime dt_iso;
-            dt_iso = Convert.ToDateTime(null);
-            DateTime dt_issue;
-            dt_issue = Convert.ToDateTime(null);
+            DateTime dtISO;
+            dtISO = Convert.ToDateTime(null);
+            DateTime dtCLS;
+            dtCLS = Convert.ToDateTime(null);
+            DateTime dtMC;
+            dtMC = Convert.ToDateTime(null);
             string fnDepdt = "";
             try
             {
@@ -183,64 +182,64 @@ namespace CommonMPCls
                 string fnDT_MC_CtrlInd = objCon.Getstringvalue(mSql);
 
                 if (fnDT != "")
-                    dt = Convert.ToDateTime(fnDT);
+                    dtISO = Convert.ToDateTime(fnDT);
                 if (fnDT_CL != "")
-                    dt_iso = Convert.ToDateTime(fnDT_CL);
+                    dtCLS = Convert.ToDateTime(fnDT_CL);
                 if (fnDT_MC != "")
-                    dt_issue = Convert.ToDateTime(fnDT_MC);
+                    dtMC = Convert.ToDateTime(fnDT_MC);
 
                 DateTime dtMin = Convert.ToDateTime(null);
                 string fnFinalMinDt = "";
                 if (fnDT != "" && fnDT_CL != "" && fnDT_MC != "")
                 {
-                    if (dt > dt_iso)
-                        dtMin = dt;
+                    if (dtISO > dtCLS)
+                        dtMin = dtISO;
                     else
-                        dtMin = dt_iso;
-                    if (dtMin > dt_issue)
+                        dtMin = dtCLS;
+                    if (dtMin > dtMC)
                         fnFinalMinDt = dtMin.ToString("dd/MM/yyyy");
                     else
-                        fnFinalMinDt = dt_issue.ToString("dd/MM/yyyy");
+                        fnFinalMinDt = dtMC.ToString("dd/MM/yyyy");
 
                     blnValidMinDt = false;
                 }
                 else if (fnDT != "" && fnDT_CL != "")
                 {
-                    if (dt > dt_iso)
-                        dtMin = dt;
+                    if (dtISO > dtCLS)
+                        dtMin = dtISO;
                     else
-                        dtMin = dt_iso;
+                        dtMin = dtCLS;
                     blnValidMinDt = false;
                 }
                 else if (fnDT_CL != "" && fnDT_MC != "")
                 {
-                    if (dt_issue > dt_iso)
-                        dtMin = dt_issue;
+                    if (dtMC > dtCLS)
+                        dtMin = dtMC;
                     else
-                        dtMin = dt_iso;
+                        dtMin = dtCLS;
                     blnValidMinDt = false;
                 }
                 else if (fnDT != "" && fnDT_MC != "")
                 {
-                    if (dt_issue > dt)
-                        dtMin = dt_issue;
+                    if (dtMC > dtISO)
+                        dtMin = dtMC;
                     else
-                        dtMin = dt;
+                        dtMin = dtISO;
                     blnValidMinDt = false;
                 }
                 else if (fnDT != "")
                 {
-                    dtMin = dt;
+                    dtMin = dtISO;
                     blnValidMinDt = false;
                 }
                 else if (fnDT_CL != "")
                 {
-                    dtMin = dt_iso;
+                    dtMin = dtCLS;
                     blnValidMinDt = false;
                 }
                 else if (fnDT_MC != "")
                 {
-                    dtMin = dt_issue;
+                    dtMin = dtMC;
                     blnValidMinDt = false;
                 }
 
